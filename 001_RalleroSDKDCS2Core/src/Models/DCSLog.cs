@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+
+namespace Rallero.SDK.DCS2.Core.Models
+{
+    /// <summary>
+    /// Log entry posted to /log/{source}; Timestamp defaults to creation time in UTC, and Severity
+    /// is always sent, defaulting to TRACE.
+    /// </summary>
+    public class DCSLog
+    {
+
+        public LogSeverity Severity { get; set; }
+        public System.DateTime Timestamp { get; set; }
+        public String Message { get; set; }
+        public String Environment { get; set; }
+        public String Category_1 { get; set; }
+        public String Category_2 { get; set; }
+        public String Category_3 { get; set; }
+        public String Category_4 { get; set; }
+        public String Category_5 { get; set; }
+        public String Subsource { get; set; }
+        public String AccountID { get; set; }
+        public String AccountName { get; set; }
+        public String NPCID { get; set; }
+        public string ServerName { get; set; }
+        public string Scope { get; set; }
+        /// <summary>
+        /// Entries are merged into the entry's top-level JSON; keys matching property names can
+        /// produce duplicates.
+        /// </summary>
+        public Dictionary<string, string> Fields { get; set; }
+
+        public DCSLog()
+        {
+            Timestamp = DateTime.UtcNow;
+        }
+    }
+}

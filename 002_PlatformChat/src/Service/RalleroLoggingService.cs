@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Netsmart.Essentials.Enumerations;
+using Netsmart.Essentials.Rigging;
+using Netsmart.Essentials.Xam.Rallero.Enumerations;
+using Netsmart.Essentials.Xam.Rallero.Interfaces;
+using Netsmart.Essentials.Xam.Rallero.Rigging;
+using Netsmart.Essentials.Xam.Interfaces;
+using PlatformChat.Models.Tenant;
+using PlatformChat.Models.Utility;
+using PlatformChat.Utility.Extensions;
+using Xamarin.Forms;
+using IAppSettings = Netsmart.Essentials.Xam.Extended.Interfaces.IAppSettings;
+
+namespace PlatformChat.Service
+{
+    /// <summary>
+    /// AppLogger that also forwards entries to Rallero, tagging each with tenant, user and app
+    /// mode, and asks for a batch send every 60 seconds.
+    /// </summary>
+    public class RalleroLoggingService : Netsmart.Essentials.Xam.Extended.Rigging.AppLogger
+    {
+        private const int SandboxTenantId = 1;
+        private const int RalleroSendIntervalSeconds = 60;
+        private const string TenantNameCategory = "TenantName";
+        private static readonly PlatformApplication ReferralManager = new PlatformApplication();
+
+        /// <summary>
+        /// The sub-source reads ReferralManager.Name while this static initializer runs, which is
+        /// before the static constructor assigns the name.
+        /// </summary>
+        public static readonly IRalleroConfiguration RalleroConfiguration = new RalleroConfiguration
+        {
+            ApiEnvironment = Rallero.SDK.DCS2.Core.Models.APIEnvironment.SANDBOX,
+            ApiToken = "<RALLERO_API_TOKEN>",
+            DatabaseName = "jalverixChatRalleroDb",
+            DataStoreCollectionName = "DcsLogMessages",
+            RalleroFieldTypeMappings = new Dictionary<string, RalleroValueType>
+                
+            {
+                ["IsOnline"] = RalleroValueType.Boolean,
+                ["Quantity"] = RalleroValueType.Integer,
+                ["DurationInMinutes"] = RalleroValueType.Double,
+                ["DurationInSeconds"] = RalleroValueType.Double
+            },
+            RalleroSource = "samplemessenger",
+            RalleroSubSource = ReferralManager.Name,
+            RalleroTagMappings = new Dictionary<RalleroTagName, string>
+                
+            {
+                [RalleroTagName.AppVersion] = "AppVersion",
+                [RalleroTagName.Category1] = TenantNameCategory,
+                [RalleroTagName.Email] = "Email",
+                [RalleroTagName.EventName] = "LogEventName",
+                [RalleroTagName.Environment] = "Environment",
+                [RalleroTagName.Message] = "Message",
+                [RalleroTagName.Status] = "ExecutionStatus"
+            },
+            SendLogEventName = "SendRalleroEvent",
+            SendLogsCadenceInSeconds = RalleroSendIntervalSeconds,
+            SendLogsRetryAttempts = 10
+        };
+
+        private bool _timerIsActive;
+
+        public RalleroLoggingService(IAppSettings appSettings, IRalleroService ralleroService) :
+            base(appSettings)
+        {
+            RalleroService = ralleroService;
+        }
+
+        private static string TenantName { get; set; }
+
+        private IRalleroService RalleroService { get; }
+
+        private Models.User.User CurrentUser { get; set; }
+
+        static RalleroLoggingService()
+        {
+            // Runs after the field initializers above, so RalleroConfiguration was built before
+            // this name was set. ResetTenantAndApplicationName copies the name again later.
+            ReferralManager.ApplicationId = 2;
+            ReferralManager.Name = "Referral Manager";
+        }
+
+        public async Task StartRalleroSend()
+        {
+            // Guards against starting a second timer, which would double the send rate.
+            if (_timerIsActive)
+                return;
+
+            if (TenantName == null || CurrentUser == null)
+                await ResetTenantAndApplicationName();
+
+            _timerIsActive = true;
+            // Device.StartTimer keeps firing while the callback returns true, so clearing
+            // _timerIsActive stops it within one interval.
+            Device.StartTimer(TimeSpan.FromSeconds(RalleroSendIntervalSeconds), () =>
+            {
+                if (_timerIsActive)
+                    SendToRallero();
+                return _timerIsActive;
+            });
+        }
+
+        public void StopRalleroSend()
+        {
+            // Clearing the flag stops the timer, and the direct send flushes what is pending
+            // without waiting for the next tick.
+            _timerIsActive = false;
+            SendToRallero();
+        }
+
+        public void Log(RalleroEventType eventType, string message = "N/A", bool logToConsole = false)
+        {
+            var logTarget = logToConsole ? LogTarget.Debugger | LogTarget.Remote : LogTarget.Remote;
+            base.Log(eventType.ToString(), message, null, null, logTarget, default(LogTarget));
+        }
+
+        public async Task ResetTenantAndApplicationName()
+        {
+            // The timer is paused while tenant and user are reloaded and restarted only if it was
+            // running before.
+            var startedWithTimerIsActive = _timerIsActive;
+            if (_timerIsActive)
+                StopRalleroSend();
+            var userInfo = App.AuthService.UserInfo;
+            CurrentUser = await App.ChatUserService.GetUser(userInfo.UserId);
+            var tenant =
+                await App.PlatformTenantService.GetTenant(userInfo.JalverixAdmin ? 1 : userInfo.TenantId);
+            RalleroConfiguration.RalleroSubSource = ReferralManager.Name;
+            // A tenant lookup that returns null leaves TenantName null, and StartRalleroSend
+            // will reload it again on its next call.
+            TenantName = tenant?.Name;
+
+            if (startedWithTimerIsActive)
+                await StartRalleroSend();
+        }
+
+        #region AppLogger Overrides
+
+        protected override void LogToNetsmart(AppLogEntry appLogEntry)
+        {
+            base.LogToNetsmart(appLogEntry);
+
+            if (appLogEntry == null) return;
+            if (RalleroService.IsAvailable())
+            {
+                IDictionary<string, string> ralleroLogger = new Dictionary<string, string>();
+                // Entry parameters are copied into a new dictionary so the added tags do not
+                // change the entry itself.
+                if (appLogEntry.LogParameters?.Count > 0)
+                    ralleroLogger = appLogEntry.LogParameters?.ToDictionary(value => value.Key,
+                        value => value.Value);
+
+                SafeSetValue(ralleroLogger, "AppMode", AppSettings.AppMode.ToString());
+                SafeSetValue(ralleroLogger, TenantNameCategory, TenantName);
+                SafeSetValue(ralleroLogger, "Email", CurrentUser?.UserName);
+                SafeSetValue(ralleroLogger, "UserID", App.AuthService.UserInfo?.UserId.ToString() ?? "");
+
+                if (appLogEntry.Exception != null)
+                    RalleroService.Log(appLogEntry.Exception, ralleroLogger);
+                else
+                    RalleroService.Log(appLogEntry.Name, appLogEntry.Message, ralleroLogger);
+            }
+        }
+
+        #endregion AppLogger Overrides
+
+        #region Helper Methods
+
+        private void SafeSetValue(IDictionary<string, string> logParams, string key, string value,
+            bool shouldOverwrite = false)
+        {
+            // Without shouldOverwrite, a key is only filled when missing or blank, so values the
+            // caller set on the entry win over these defaults.
+            if (!logParams.ContainsKey(key))
+                logParams.Add(key, null);
+            if (string.IsNullOrWhiteSpace(logParams[key]) | shouldOverwrite)
+                logParams[key] = value;
+        }
+
+        /// <summary>
+        ///     Sends a message to the Rallero service
+        /// </summary>
+        private void SendToRallero()
+        {
+            // Sends the message whose name matches SendLogEventName in the configuration.
+            MessagingCenter.Send<object>(this, "SendRalleroEvent");
+        }
+
+        #endregion Helper Methods
+    }
+}

@@ -1,0 +1,15 @@
+using Android.Content;
+using Xamarin.Forms.Platform.Android;
+
+namespace PlatformChat.Droid
+{
+    /// <summary>
+    /// Adds no behaviour of its own beyond the base entry renderer.
+    /// </summary>
+    public class CustomEntryRenderer : EntryRenderer
+    {
+        public CustomEntryRenderer(Context context) : base(context)
+        {
+        }
+    }
+}
