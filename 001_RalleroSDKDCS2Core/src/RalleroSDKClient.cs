@@ -25,7 +25,7 @@ namespace Rallero.SDK.DCS2.Core
         /// </summary>
         static RalleroSDKClient()
         {
-            _env = EnumExtensions.GetValue(APIEnvironment.PROD);
+            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? EnumExtensions.GetValue(APIEnvironment.PROD);
             try
             {
                 var sdkToken = ConfigurationManager.AppSettings["RalleroSDKToken"];
@@ -50,12 +50,12 @@ namespace Rallero.SDK.DCS2.Core
         }
 
         /// <summary>
-        /// Stores the Description URL of the enum member, not the enum itself; each call builds a
-        /// new RestClient from it.
+        /// Stores the RALLERO_SDK_URL setting when set, else the Description URL of the enum member,
+        /// not the enum itself; each call builds a new RestClient from it.
         /// </summary>
         public static void SetEnvironment(APIEnvironment apiEnvironment)
         {
-            _env = apiEnvironment.GetValue();
+            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? apiEnvironment.GetValue();
         }
 
         
