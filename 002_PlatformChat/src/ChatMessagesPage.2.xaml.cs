@@ -1,14 +1,11 @@
 using PlatformChat.CustomTemplate;
 using PlatformChat.Utility;
-using PlatformChat.ViewModels;
 using Syncfusion.XForms.TabView;
 using System.Collections.Generic;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace PlatformChat
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ChatMessagesPage : ContentPage
     {
         private Grid ParentElement;
@@ -18,11 +15,6 @@ namespace PlatformChat
         private CustomEditor MessageBodyIOS;
         private Editor MessageBodyAndroid;
         private Label SendButton;
-
-        public ChatMessagesPage()
-        {
-            InitializeComponent();
-        }
 
         private void InitializeComponent()
         {
@@ -349,17 +341,6 @@ namespace PlatformChat
             if (Resources.TryGetValue(key, out value) || Application.Current.Resources.TryGetValue(key, out value))
                 return (T)value;
             return default(T);
-        }
-
-        /// <summary>
-        /// Both editors share this handler. Null text and any other binding context are ignored.
-        /// </summary>
-        private void OnTyping(object sender, TextChangedEventArgs e)
-        {
-            var text = (sender as Editor)?.Text;
-            if (text == null) return;
-
-            (BindingContext as ChatMessagesViewModel)?.ProcessTextHints(text);
         }
     }
 }

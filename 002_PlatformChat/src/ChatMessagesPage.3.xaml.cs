@@ -1,12 +1,4 @@
-using System.Collections.Immutable;
-using PlatformChat.Events;
-using PlatformChat.Events.Messaging;
-using PlatformChat.Models;
-using PlatformChat.Models.Constants.Messaging;
-using PlatformChat.Models.User;
-using PlatformChat.ViewModels;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 
 namespace PlatformChat
@@ -88,6 +80,14 @@ namespace PlatformChat
             if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
                 return value;
             return null;
+        }
+
+        private class TaggableUserTemplateLoader
+        {
+            public object[] parentValues;
+            public ChatMessagesPage root;
+
+            public object LoadDataTemplate() => root.CreateSuggestionTemplate().CreateContent();
         }
     }
 

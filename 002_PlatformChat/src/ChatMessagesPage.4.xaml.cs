@@ -1,11 +1,9 @@
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 
 namespace PlatformChat
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    public class ChatMessagesPage : ContentPage
+    public partial class ChatMessagesPage : ContentPage
     {
         private View LoadUserTemplate()
         {
@@ -96,6 +94,14 @@ namespace PlatformChat
             if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
                 return value;
             return null;
+        }
+
+        private class ParticipantTemplateLoader
+        {
+            public object[] parentValues;
+            public ChatMessagesPage root;
+
+            public object LoadDataTemplate() => root.LoadUserTemplate();
         }
     }
 }

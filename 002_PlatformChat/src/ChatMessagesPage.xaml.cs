@@ -10,7 +10,6 @@ using PlatformChat.Models.Chat.Message.Recipient;
 using PlatformChat.Models.Chat.Participant;
 using PlatformChat.Models.User;
 using PlatformChat.Models.Utility;
-using PlatformChat.Services.Api;
 using PlatformChat.ViewModels;
 using syp.biz.SockJS.NET.Common.Extensions;
 using Xamarin.Forms;

@@ -27,7 +27,7 @@ namespace PlatformChat
             BindingContext = _chatParticipantsInsertViewModel;
         }
 
-        void OnUserSelectionChanged(object sender, SelectionChangedEventArgs e)
+        void OnUserSelectionChanged(object sender, Syncfusion.XForms.ComboBox.SelectionChangedEventArgs e)
         {
             if (!string.IsNullOrEmpty(e?.Value.ToString()))
             {

@@ -28,9 +28,7 @@ namespace PlatformChat
             NotificationsTappedCommand = new Command<Chat>(NotificationsTapped);
 
             ChatView.ItemsSource = _chatViewModel.Chats;
-            // This binds ItemsSource by the path "chats" and replaces the value assigned on the
-            // line above.
-            ChatView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "chats");
+            ChatView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "Chats");
 
             _chatViewModel.ChatsView = ChatView;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Brirevia.Essentials;
 using PlatformChat.Models.Chat;
 using PlatformChat.ViewModels;
 using Syncfusion.XForms.ComboBox;
@@ -31,7 +30,7 @@ namespace PlatformChat
             NotificationsTappedCommand = new Command<Chat>(NotificationsTapped);
 
             ChatView.ItemsSource = _referralChatsViewModel.Chats;
-            ChatView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "referralChats");
+            ChatView.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "Chats");
             _referralChatsViewModel.ChatsView = ChatView;
         }
 

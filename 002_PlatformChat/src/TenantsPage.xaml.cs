@@ -6,7 +6,6 @@ using PlatformChat.ViewModels;
 
 namespace PlatformChat
 {
-    [XamlFilePath("TenantsPage.xaml")]
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TenantsPage : ContentPage
     {

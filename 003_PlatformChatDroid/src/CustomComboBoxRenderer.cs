@@ -5,6 +5,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Color = Android.Graphics.Color;
 
+[assembly: ExportRenderer(typeof(PlatformChat.CustomComboBox), typeof(PlatformChat.Droid.CustomComboBoxRenderer))]
+
 namespace PlatformChat.Droid
 {
     /// <summary>

@@ -1,6 +1,8 @@
 using Android.Content;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Entry), typeof(PlatformChat.Droid.CustomEntryRenderer))]
+
 namespace PlatformChat.Droid
 {
     /// <summary>

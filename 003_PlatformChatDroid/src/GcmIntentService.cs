@@ -5,7 +5,6 @@ using Android.Media;
 using Android.OS;
 using Android.Widget;
 using System;
-using Android.Util;
 using PlatformChat.Service;
 
 namespace PlatformChat.Droid

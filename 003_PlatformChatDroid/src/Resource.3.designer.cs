@@ -2,7 +2,6 @@
 
 namespace PlatformChat.Droid
 {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "12.2.0.155")]
     public partial class Resource {
         
         public partial class Styleable {

@@ -1,23 +1,23 @@
+using System;
 using Rallero.SDK.DCS2.Core.Models;
 
 namespace PlatformChat.Environments
 {
     /// <summary>
-    /// Holds the stage in use; its values match EnvironmentConfigProd. Members are const, so their
-    /// values are copied into calling code at compile time and a change needs a rebuild of every
-    /// caller.
+    /// Holds the stage in use; its values match EnvironmentConfigProd unless the CHAT_SERVICE_URL
+    /// setting replaces ChatServiceBaseUrl, from which the other addresses derive.
     /// </summary>
     public static class EnvironmentConfig
     {
-        public const APIEnvironment RalleroEnvironment = APIEnvironment.Prod;
-        public const string ChatServiceBaseUrl = "https://prod.chathost.example/chat-service";
-        public const string ChatServiceChatsBaseUrl = "https://prod.chathost.example/chat-service/api/messaging-service/chats";
-        public const string ChatTenantServiceBaseUrl = "https://prod.chathost.example/chat-service/api/tenant-service/tenants";
-        public const string ChatUserServiceBaseUrl = "https://prod.chathost.example/chat-service/api/authorization-service/users";
-        public const string ChatPushRegisterBaseUrl = "https://prod.chathost.example/chat-service/api/messaging-service/notification/devices";
+        public const APIEnvironment RalleroEnvironment = APIEnvironment.PROD;
+        public static readonly string ChatServiceBaseUrl = Environment.GetEnvironmentVariable("CHAT_SERVICE_URL") ?? "https://prod.chathost.example/chat-service";
+        public static readonly string ChatServiceChatsBaseUrl = ChatServiceBaseUrl + "/api/messaging-service/chats";
+        public static readonly string ChatTenantServiceBaseUrl = ChatServiceBaseUrl + "/api/tenant-service/tenants";
+        public static readonly string ChatUserServiceBaseUrl = ChatServiceBaseUrl + "/api/authorization-service/users";
+        public static readonly string ChatPushRegisterBaseUrl = ChatServiceBaseUrl + "/api/messaging-service/notification/devices";
         /// <summary>
-        /// Ends with a slash so a chat id can be appended directly.
+        /// Ends with a slash so a chat id can be appended directly; ws:// over http://, wss:// over https://.
         /// </summary>
-        public const string ChatWebSocketBaseUrl = "wss://prod.chathost.example/chat-service/mobile-chat/chats/";
+        public static readonly string ChatWebSocketBaseUrl = "ws" + ChatServiceBaseUrl.Substring(4) + "/mobile-chat/chats/";
     }
 }

@@ -12,7 +12,7 @@ namespace PlatformChat.Environments
         /// Uses the Prod value of APIEnvironment even though the chat service addresses point at
         /// the demo host.
         /// </summary>
-        public const APIEnvironment RalleroEnvironment = APIEnvironment.Prod;
+        public const APIEnvironment RalleroEnvironment = APIEnvironment.PROD;
         public const string ChatServiceBaseUrl = "https://demo.chathost.example/chat-service";
         public const string ChatServiceChatsBaseUrl = "https://demo.chathost.example/chat-service/api/messaging-service/chats";
         public const string ChatTenantServiceBaseUrl = "https://demo.chathost.example/chat-service/api/tenant-service/tenants";

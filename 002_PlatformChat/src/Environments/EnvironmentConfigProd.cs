@@ -8,7 +8,7 @@ namespace PlatformChat.Environments
     /// </summary>
     public static class EnvironmentConfigProd
     {
-        public const APIEnvironment RalleroEnvironment = APIEnvironment.Prod;
+        public const APIEnvironment RalleroEnvironment = APIEnvironment.PROD;
         public const string ChatServiceBaseUrl = "https://prod.chathost.example/chat-service";
         public const string ChatServiceChatsBaseUrl = "https://prod.chathost.example/chat-service/api/messaging-service/chats";
         public const string ChatTenantServiceBaseUrl = "https://prod.chathost.example/chat-service/api/tenant-service/tenants";

@@ -3,12 +3,12 @@ using Rallero.SDK.DCS2.Core.Models;
 namespace PlatformChat.Environments
 {
     /// <summary>
-    /// QA stage settings. This is the only stage class here that selects APIEnvironment.QA, and the
+    /// QA stage settings. This is the only stage class here that selects APIEnvironment.DEV, and the
     /// addresses use a separate dev host.
     /// </summary>
     public static class EnvironmentConfigQA
     {
-        public const APIEnvironment RalleroEnvironment = APIEnvironment.QA;
+        public const APIEnvironment RalleroEnvironment = APIEnvironment.DEV;
         public const string ChatServiceBaseUrl = "https://qa.chatdevhost.example/chat-service";
         public const string ChatServiceChatsBaseUrl = "https://qa.chatdevhost.example/chat-service/api/messaging-service/chats";
         public const string ChatUserServiceBaseUrl = "https://qa.chatdevhost.example/chat-service/api/authorization-service/users";

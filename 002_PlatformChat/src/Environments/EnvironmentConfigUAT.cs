@@ -8,7 +8,7 @@ namespace PlatformChat.Environments
     /// </summary>
     public static class EnvironmentConfigUAT
     {
-        public const APIEnvironment RalleroEnvironment = APIEnvironment.Prod;
+        public const APIEnvironment RalleroEnvironment = APIEnvironment.PROD;
         public const string ChatServiceBaseUrl = "https://uat.chathost.example/chat-service";
         public const string ChatServiceChatsBaseUrl = "https://uat.chathost.example/chat-service/api/messaging-service/chats";
         public const string ChatUserServiceBaseUrl = "https://uat.chathost.example/chat-service/api/authorization-service/users";

@@ -5,12 +5,13 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PlatformChat.Models.Authorization;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
     public class AuthorizationService: BaseService
     {
-        private readonly string AuthBaseUrl = "https://platformprod.chatcloud.example/chat-service";
+        private readonly string AuthBaseUrl = EnvironmentConfig.ChatServiceBaseUrl;
         /// <summary>
         /// Every login request is stamped with this value, whatever the caller put in the form.
         /// </summary>

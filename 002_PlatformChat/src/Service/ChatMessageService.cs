@@ -7,12 +7,13 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
     public class ChatMessageService : AuthorizationService
     {
-        private readonly string ChatServiceUrl = "https://platformprod.chatcloud.example/chat-service/api/messaging-service/chats";
+        private readonly string ChatServiceUrl = EnvironmentConfig.ChatServiceChatsBaseUrl;
 
         #region get
         /// <summary>

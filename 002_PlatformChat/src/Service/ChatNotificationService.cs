@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
@@ -24,11 +25,11 @@ namespace PlatformChat.Service
             string typeFilter = "";
             if (chatType != null)
             {
-                // The enum's name goes into the query, e.g. "?chatType=CONVERSATION" if that
-                // member exists; null omits the filter and asks for all types.
-                typeFilter = "?chatType=" + chatType;
+                // The wire spelling goes into the query, e.g. "?chatType=CONVERSATION"; null omits
+                // the filter and asks for all types.
+                typeFilter = "?chatType=" + chatType.ToString().ToUpperInvariant();
             }
-            Uri url = new Uri("https://platformprod.chatcloud.example/chat-service" + $"/api/messaging-service/chats/notifications/count" + typeFilter);
+            Uri url = new Uri(EnvironmentConfig.ChatServiceBaseUrl + $"/api/messaging-service/chats/notifications/count" + typeFilter);
 
             try
             {
@@ -68,7 +69,7 @@ namespace PlatformChat.Service
         public async Task<bool> MarkChatAsRead(Models.Chat.Chat chat)
         {
             // build request url
-            string url = "https://platformprod.chatcloud.example/chat-service" + $"/api/messaging-service/chats/{chat.ChatId}/notifications/markasread";
+            string url = EnvironmentConfig.ChatServiceBaseUrl + $"/api/messaging-service/chats/{chat.ChatId}/notifications/markasread";
             
             try
             {
@@ -100,7 +101,7 @@ namespace PlatformChat.Service
                     "Cannot call ToggleChatNotification with an null chatId parameter.");
             }
             // build request url
-            string url = "https://platformprod.chatcloud.example/chat-service" + $"/api/messaging-service/chats/{chatId}/notifications/toggle?value={toggleOn.ToString()}";
+            string url = EnvironmentConfig.ChatServiceBaseUrl + $"/api/messaging-service/chats/{chatId}/notifications/toggle?value={toggleOn.ToString()}";
 
             try
             {

@@ -7,12 +7,13 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PlatformChat.Models.Chat.Participant;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
     public class ChatParticipantService : AuthorizationService
     {
-        private readonly string ChatServiceChatsBaseUrl = "https://platformprod.chatcloud.example/chat-service/api/messaging-service/chats";
+        private readonly string ChatServiceChatsBaseUrl = EnvironmentConfig.ChatServiceChatsBaseUrl;
 
         #region get
         /// <summary>

@@ -7,12 +7,13 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PlatformChat.Models.User;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
     public class ChatUserService : AuthorizationService
     {
-        private readonly string ChatUserServiceBaseUrl = "https://platformprod.chatcloud.example/chat-service/api/authorization-service/users";
+        private readonly string ChatUserServiceBaseUrl = EnvironmentConfig.ChatUserServiceBaseUrl;
 
         #region get
         /// <summary>

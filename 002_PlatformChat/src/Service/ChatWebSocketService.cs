@@ -12,6 +12,7 @@ using PlatformChat.Models.Chat.Notification;
 using PlatformChat.Models.Chat.Participant;
 using PlatformChat.Models.EventBus;
 using Xamarin.Forms;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
@@ -26,7 +27,7 @@ namespace PlatformChat.Service
         private const int NoDelay = 0;
 
         private static readonly string WebSocketBaseUrl =
-            "wss://chat.example/chat-service/mobile-chat/chats/";
+            EnvironmentConfig.ChatWebSocketBaseUrl;
 
         private ClientWebSocket _chatUserWebSocket;
         private CancellationTokenSource _cts;

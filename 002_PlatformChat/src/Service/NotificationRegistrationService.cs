@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PlatformChat.Models.Push;
 using Xamarin.Forms;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
@@ -19,7 +20,7 @@ namespace PlatformChat.Service
         private const string AndroidDeliverySystem = "CHAT_MOBILE_ANDROID";
 
         private readonly string _chatPushRegisterBaseUrl =
-            "https://chat.example/chat-service/api/messaging-service/notification/devices";
+            EnvironmentConfig.ChatPushRegisterBaseUrl;
 
         private readonly string _deliverySystem;
         private HttpClient _client;

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
@@ -13,7 +14,7 @@ namespace PlatformChat.Service
     /// </summary>
     public class PlatformTenantService : BaseService
     {
-        private readonly string _chatTenantServiceBaseUrl = "https://platformprod.chatcloud.example/chat-service/api/tenant-service/tenants";
+        private readonly string _chatTenantServiceBaseUrl = EnvironmentConfig.ChatTenantServiceBaseUrl;
 
         #region get
         /// <summary>

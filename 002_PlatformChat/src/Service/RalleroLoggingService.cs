@@ -6,12 +6,12 @@ using Netsmart.Essentials.Rigging;
 using Netsmart.Essentials.Xam.Rallero.Enumerations;
 using Netsmart.Essentials.Xam.Rallero.Interfaces;
 using Netsmart.Essentials.Xam.Rallero.Rigging;
-using Netsmart.Essentials.Xam.Interfaces;
 using PlatformChat.Models.Tenant;
 using PlatformChat.Models.Utility;
 using PlatformChat.Utility.Extensions;
 using Xamarin.Forms;
 using IAppSettings = Netsmart.Essentials.Xam.Extended.Interfaces.IAppSettings;
+using PlatformChat.Environments;
 
 namespace PlatformChat.Service
 {
@@ -32,7 +32,7 @@ namespace PlatformChat.Service
         /// </summary>
         public static readonly IRalleroConfiguration RalleroConfiguration = new RalleroConfiguration
         {
-            ApiEnvironment = Rallero.SDK.DCS2.Core.Models.APIEnvironment.SANDBOX,
+            ApiEnvironment = EnvironmentConfig.RalleroEnvironment,
             ApiToken = "<RALLERO_API_TOKEN>",
             DatabaseName = "jalverixChatRalleroDb",
             DataStoreCollectionName = "DcsLogMessages",

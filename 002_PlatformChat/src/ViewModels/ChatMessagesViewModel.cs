@@ -4,7 +4,6 @@ using PlatformChat.Models.Chat;
 using PlatformChat.Models.Chat.Message;
 using PlatformChat.Models.Chat.Notification;
 using PlatformChat.Models.Chat.Participant;
-using PlatformChat.Models.Entity;
 using PlatformChat.Models.Referral;
 using PlatformChat.Models.User;
 using PlatformChat.Service;

@@ -1,0 +1,32 @@
+using Android.App;
+using Android.Content.PM;
+using Android.OS;
+using PlatformChat.Droid.Service;
+using PlatformChat.Service;
+
+namespace PlatformChat.Droid
+{
+    [Activity(Label = "PlatformChat", Icon = "@drawable/icon", MainLauncher = true,
+        ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize)]
+    public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    {
+        private const string NotificationChannelId = "com.jalverix.platform.platformchat.notification";
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            Xamarin.Forms.Forms.Init(this, savedInstanceState);
+
+            ServiceContainer.Register<IDeviceInstallationService>(() => new DeviceInstallationService());
+            ServiceContainer.Register<INotificationRegistrationService>(() => new NotificationRegistrationService());
+            ServiceContainer.Register<IPushNotificationActionService>(() => new PushNotificationActionService());
+
+            // Android drops notifications on a channel that was never created.
+            var notificationManager = (NotificationManager)GetSystemService(NotificationService);
+            notificationManager.CreateNotificationChannel(
+                new NotificationChannel(NotificationChannelId, "Chat messages", NotificationImportance.Default));
+
+            LoadApplication(new App());
+        }
+    }
+}

@@ -1,0 +1,226 @@
+// Stand-in for Xamarin.Forms' Android renderers: ExportRenderer, FormsAppCompatActivity, ViewRenderer, EntryRenderer,
+// ElementChangedEventArgs and Color.ToAndroid (renderers make native views that hold state; no drawing).
+using System;
+using System.ComponentModel;
+using Android.Content;
+using Android.Widget;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+[assembly: ExportRenderer(typeof(Entry), typeof(EntryRenderer))]
+[assembly: ExportRenderer(typeof(ScrollView), typeof(ScrollViewRenderer))]
+
+namespace Xamarin.Forms
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportRendererAttribute : HandlerAttribute
+    {
+        public ExportRendererAttribute(Type handler, Type target) : base(handler, target)
+        {
+            ElementType = handler;
+            RendererType = target;
+        }
+
+        internal Type ElementType { get; }
+
+        internal Type RendererType { get; }
+    }
+}
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public class FormsAppCompatActivity : global::Android.App.Activity
+    {
+        private Application _application;
+        private bool _started;
+        private bool _paused;
+
+        protected void LoadApplication(Application application)
+        {
+            Application.SetCurrentApplication(application);
+            _application = application;
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (_started)
+                return;
+            _started = true;
+            _application?.SendStart();
+        }
+
+        protected override void OnPause()
+        {
+            base.OnPause();
+            _paused = true;
+            _application?.SendSleep();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            if (!_paused)
+                return;
+            _paused = false;
+            _application?.SendResume();
+        }
+    }
+
+    public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
+    {
+        public ElementChangedEventArgs(TElement oldElement, TElement newElement)
+        {
+            OldElement = oldElement;
+            NewElement = newElement;
+        }
+
+        public TElement OldElement { get; }
+
+        public TElement NewElement { get; }
+    }
+
+    public interface IVisualElementRenderer
+    {
+        VisualElement Element { get; }
+
+        global::Android.Views.View View { get; }
+
+        void SetElement(VisualElement element);
+    }
+
+    /// <summary>
+    /// Makes the native control for its element and keeps focus in step both ways.
+    /// </summary>
+    public abstract class ViewRenderer<TView, TNativeView> : IVisualElementRenderer
+        where TView : View where TNativeView : global::Android.Views.View
+    {
+        protected ViewRenderer(Context context)
+        {
+            Context = context;
+        }
+
+        public TView Element { get; private set; }
+
+        public TNativeView Control { get; private set; }
+
+        protected Context Context { get; }
+
+        VisualElement IVisualElementRenderer.Element => Element;
+
+        global::Android.Views.View IVisualElementRenderer.View => Control;
+
+        public void SetElement(VisualElement element)
+        {
+            var oldElement = Element;
+            if (oldElement != null)
+                oldElement.FocusChangeRequested -= OnFocusChangeRequested;
+            Element = (TView)element;
+            Element.FocusChangeRequested += OnFocusChangeRequested;
+            OnElementChanged(new ElementChangedEventArgs<TView>(oldElement, Element));
+        }
+
+        protected virtual void OnElementChanged(ElementChangedEventArgs<TView> e)
+        {
+            if (Control == null && e.NewElement != null)
+                SetNativeControl(CreateNativeControl());
+        }
+
+        protected abstract TNativeView CreateNativeControl();
+
+        protected void SetNativeControl(TNativeView control)
+        {
+            Control = control;
+            control.FocusChange += (sender, args) => OnNativeFocusChanged(args.HasFocus);
+        }
+
+        protected virtual void OnNativeFocusChanged(bool hasFocus) =>
+            ((IElementController)Element).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, hasFocus);
+
+        private void OnFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)
+        {
+            if (Control == null)
+                return;
+            if (e.Focus)
+                e.Result = Control.RequestFocus();
+            else
+            {
+                Control.ClearFocus();
+                e.Result = true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// An EditText that shows the Entry's text and placeholder and passes typed text back.
+    /// </summary>
+    public class EntryRenderer : ViewRenderer<Entry, EditText>
+    {
+        public EntryRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override EditText CreateNativeControl() => new EditText(Context);
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+        {
+            var isNew = Control == null;
+            base.OnElementChanged(e);
+            if (isNew && Control != null)
+                Control.TextChanged += (sender, args) => ((IElementController)Element).SetValueFromRenderer(Entry.TextProperty, Control.Text);
+            if (e.OldElement != null)
+                e.OldElement.PropertyChanged -= OnElementPropertyChanged;
+            if (e.NewElement == null)
+                return;
+            e.NewElement.PropertyChanged += OnElementPropertyChanged;
+            Control.Text = e.NewElement.Text;
+            Control.Hint = e.NewElement.Placeholder;
+        }
+
+        private void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == Entry.TextProperty.PropertyName)
+                Control.Text = Element.Text;
+            else if (e.PropertyName == Entry.PlaceholderProperty.PropertyName)
+                Control.Hint = Element.Placeholder;
+        }
+    }
+
+    /// <summary>
+    /// Carries out the ScrollView's scroll requests at once, within its content, and reports them finished.
+    /// </summary>
+    public class ScrollViewRenderer : ViewRenderer<ScrollView, global::Android.Views.View>
+    {
+        public ScrollViewRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override global::Android.Views.View CreateNativeControl() => new global::Android.Views.View(Context);
+
+        protected override void OnElementChanged(ElementChangedEventArgs<ScrollView> e)
+        {
+            base.OnElementChanged(e);
+            if (e.OldElement != null)
+                ((IScrollViewController)e.OldElement).ScrollToRequested -= OnScrollToRequested;
+            if (e.NewElement != null)
+                ((IScrollViewController)e.NewElement).ScrollToRequested += OnScrollToRequested;
+        }
+
+        private void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+        {
+            var controller = (IScrollViewController)Element;
+            var position = e.Mode == ScrollToMode.Element
+                ? controller.GetScrollPositionForElement((VisualElement)e.Element, e.Position)
+                : new Point(e.ScrollX, e.ScrollY);
+            double Within(double value, double content, double view) => Math.Max(0, view > 0 ? Math.Min(value, content - view) : value);
+            controller.SetScrolledPosition(Within(position.X, Element.ContentSize.Width, Element.Width), Within(position.Y, Element.ContentSize.Height, Element.Height));
+            controller.SendScrollFinished();
+        }
+    }
+
+    public static class ColorExtensions
+    {
+        public static global::Android.Graphics.Color ToAndroid(this Color color) =>
+            new global::Android.Graphics.Color((int)(color.R * 255), (int)(color.G * 255), (int)(color.B * 255), (int)(color.A * 255));
+    }
+}
