@@ -1,5 +1,5 @@
 // Stand-in for the Android device and OS that host part 003: the main thread, activity and app lifecycle, broadcasts,
-// intent services, system services, secure settings and renderer creation (no drawing).
+// intent services, system services, secure settings, the back button and renderer creation (no drawing).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -68,6 +68,11 @@ namespace AndroidHost
         /// The URIs the app asked the system to open.
         /// </summary>
         public static IReadOnlyList<Uri> OpenedUris => OpenedUriQueue.ToArray();
+
+        /// <summary>
+        /// The dialogs showing (alerts and action sheets the pages asked for), oldest first, until answered.
+        /// </summary>
+        public static IReadOnlyList<Dialog> Dialogs => Dialog.Open;
 
         public static void Post(Action action) => Looper.Post(_ => action(), null);
 
@@ -158,6 +163,15 @@ namespace AndroidHost
         /// The app returns to the foreground: the activity resumes (Forms resumes the app).
         /// </summary>
         public static void Resume() => RunOnMainThread(() => CurrentActivity?.Resume());
+
+        /// <summary>
+        /// Android's back button: the app's page handles it, else the activity finishes.
+        /// </summary>
+        public static void PressBack() => RunOnMainThread(() =>
+        {
+            if (Xamarin.Forms.Application.Current?.MainPage?.SendBackButtonPressed() != true)
+                Finish();
+        });
 
         /// <summary>
         /// Delivers a broadcast on the main thread, a copy of the intent to each declared receiver whose

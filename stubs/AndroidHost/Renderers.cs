@@ -1,6 +1,8 @@
 // Stand-in for Xamarin.Forms' Android renderers: ExportRenderer, FormsAppCompatActivity, ViewRenderer, EntryRenderer,
-// ElementChangedEventArgs and Color.ToAndroid (renderers make native views that hold state; no drawing).
+// ElementChangedEventArgs and Color.ToAndroid (renderers make native views that hold state; no drawing), and the
+// platform's page lifecycle: the page shown appears, the one replaced disappears.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using Android.Content;
 using Android.Widget;
@@ -31,7 +33,9 @@ namespace Xamarin.Forms.Platform.Android
 {
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
+        private readonly HashSet<Page> _onPlatform = new HashSet<Page>();
         private Application _application;
+        private Page _shown;
         private bool _started;
         private bool _paused;
 
@@ -39,7 +43,68 @@ namespace Xamarin.Forms.Platform.Android
         {
             Application.SetCurrentApplication(application);
             _application = application;
+            AndroidHost.Dialog.Subscribe();
+            application.PageAppearing += (sender, page) =>
+            {
+                page.IsPlatformEnabled = true;
+                _onPlatform.Add(page);
+            };
+            application.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    Show(application.MainPage);
+            };
+            Show(application.MainPage);
         }
+
+        /// <summary>
+        /// As the platform does on a MainPage change: the old page's views go (it disappears and its pages leave the
+        /// platform) and the new page's come (a Shell makes its current content first, then the page appears; each
+        /// page that appears is on the platform).
+        /// </summary>
+        private void Show(Page page)
+        {
+            if (_shown != null)
+            {
+                _shown.PropertyChanging -= OnShownPropertyChanging;
+                _shown.PropertyChanged -= OnShownPropertyChanged;
+                _shown.SendDisappearing();
+            }
+            foreach (var old in _onPlatform)
+                old.IsPlatformEnabled = false;
+            _onPlatform.Clear();
+            _shown = page;
+            if (page == null)
+                return;
+            page.PropertyChanging += OnShownPropertyChanging;
+            page.PropertyChanged += OnShownPropertyChanged;
+            if (page is Shell shell)
+                ShowCurrentContent(shell);
+            page.SendAppearing();
+        }
+
+        /// <summary>
+        /// A NavigationPage's pages come and go as it pushes and pops; a Shell makes the content it switches to.
+        /// </summary>
+        private void OnShownPropertyChanging(object sender, PropertyChangingEventArgs e)
+        {
+            if (sender is NavigationPage navigationPage && e.PropertyName == NavigationPage.CurrentPageProperty.PropertyName)
+                navigationPage.CurrentPage?.SendDisappearing();
+        }
+
+        private void OnShownPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (sender is NavigationPage navigationPage && e.PropertyName == NavigationPage.CurrentPageProperty.PropertyName)
+                navigationPage.CurrentPage?.SendAppearing();
+            else if (sender is Shell shell && e.PropertyName == Shell.CurrentStateProperty.PropertyName)
+                ShowCurrentContent(shell);
+        }
+
+        /// <summary>
+        /// Makes the current ShellContent's page, as the Shell's renderer does; Forms then makes it appear.
+        /// </summary>
+        private static void ShowCurrentContent(Shell shell) =>
+            (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();
 
         protected override void OnStart()
         {

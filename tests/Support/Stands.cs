@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using ChatService;
 using Collector;
 
 namespace PlatformChat.Tests.Support
@@ -20,7 +21,19 @@ namespace PlatformChat.Tests.Support
             return collector;
         });
 
+        private static readonly Lazy<ChatServiceApp> LazyChat = new Lazy<ChatServiceApp>(() =>
+        {
+            var url = "http://127.0.0.1:" + FreePort();
+            var chat = new ChatServiceApp(new[] { "--urls", url });
+            chat.App.StartAsync().GetAwaiter().GetResult();
+            Environment.SetEnvironmentVariable("CHAT_SERVICE_URL", url + "/chat-service");
+            return chat;
+        });
+
         public static CollectorApp Collector => LazyCollector.Value;
+
+        /// <summary>The chat service stand-in; one for the whole run, so tests leave its data as they find it or use their own.</summary>
+        public static ChatServiceApp Chat => LazyChat.Value;
 
         public static int FreePort()
         {

@@ -10,10 +10,10 @@ namespace PlatformChat.Droid.Service
     public class DeviceInstallationService : IDeviceInstallationService
     {
         /// <summary>
-        /// Compared against DeviceInfo.Version, so 2.2.0 is the lowest Android version accepted;
+        /// Compared against DeviceInfo.Version, so 2.2 is the lowest Android version accepted;
         /// anything below makes GetDeviceInstallation throw.
         /// </summary>
-        static readonly Version PushNotificationsSupported = new Version(2, 2, 0);
+        static readonly Version PushNotificationsSupported = new Version(2, 2);
 
         static string DeviceModel()
         {
