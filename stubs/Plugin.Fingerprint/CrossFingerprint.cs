@@ -36,11 +36,13 @@ namespace Plugin.Fingerprint
             return Task.FromResult(_sensor);
         }
 
-        public Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig)
+        public async Task<FingerprintAuthenticationResult> AuthenticateAsync(AuthenticationRequestConfiguration authRequestConfig)
         {
             if (_sensor != AuthenticationType.None)
                 Prompts.Add(authRequestConfig);
-            return Task.FromResult(new FingerprintAuthenticationResult { Authenticated = _sensor != AuthenticationType.None && _accepts });
+            // The prompt waits for the user's touch, so the answer never comes back before the caller goes on.
+            await Task.Yield();
+            return new FingerprintAuthenticationResult { Authenticated = _sensor != AuthenticationType.None && _accepts };
         }
     }
 }

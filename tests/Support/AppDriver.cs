@@ -61,5 +61,25 @@ namespace PlatformChat.Tests.Support
             Until(() => Application.Current.MainPage is AppShell, "AppShell");
             return (AppShell)MainPage;
         }
+
+        /// <summary>Waits for the dialog (alert or action sheet) with that title and taps its button.</summary>
+        public static void AnswerDialog(string title, string button)
+        {
+            Dialog dialog = null;
+            Until(() => (dialog = Host.Dialogs.FirstOrDefault(d => d.Title == title)) != null, "the dialog \"" + title + "\"");
+            dialog.Answer(button);
+        }
+
+        /// <summary>Taps the flyout menu item with that text ("Switch Tenant", "Log Out").</summary>
+        public static void ActivateFlyoutItem(Shell shell, string title) =>
+            Host.RunOnMainThread(() => ((IMenuItemController)shell.Items.Single(item => item.Title == title)).Activate());
+
+        /// <summary>Logs out through the flyout's "Log Out" and its "Continue"; ends once LoginPage shows.</summary>
+        public static void LogOut(Shell shell)
+        {
+            ActivateFlyoutItem(shell, "Log Out");
+            AnswerDialog("Confirm Log Out", "Continue");
+            Until(() => Application.Current.MainPage is LoginPage, "LoginPage");
+        }
     }
 }

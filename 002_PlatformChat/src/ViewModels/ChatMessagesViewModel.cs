@@ -465,6 +465,7 @@ namespace PlatformChat.ViewModels
             if (isAppBeingRefreshed)
             {
                 _start = 0;
+                _isRefreshable = true;
                 // A first page shorter than Limit means there is nothing older to fetch, so
                 // pull-to-load-more is turned off. With 12 messages, 0 + 20 > 12 disables it.
                 if (_start + Limit > ChatMessages?.Count)
@@ -613,7 +614,7 @@ namespace PlatformChat.ViewModels
 
         private void UpdateChat(Models.Chat.Chat updatedChat)
         {
-            if (SelectedChat != null)
+            if (SelectedChat?.ChatId == updatedChat.ChatId)
             {
                 // A copy is stored, so later adds through ConsumeNewChatMessage do not change the
                 // list from the update.
@@ -629,7 +630,7 @@ namespace PlatformChat.ViewModels
         {
             // Every open conversation receives each socket message, so messages for other chats
             // are ignored here.
-            if (SelectedChat.ChatId != chatMessage.ChatId)
+            if (SelectedChat?.ChatId != chatMessage.ChatId)
             {
                 // Not our Chat.
                 return;

@@ -78,7 +78,12 @@ namespace PlatformChat.ViewModels
                     await UpdateStoredPassword(Password);
                     Application.Current.Properties["HasLoggedIn"] = true;
                     Application.Current.MainPage = new AppShell();
-                    Task.Run(() => App.RalleroLoggingService.StartRalleroSend());
+                    Task.Run(async () =>
+                    {
+                        // The usage tags follow the user now logged in, not one logged in before.
+                        await App.RalleroLoggingService.ResetTenantAndApplicationName();
+                        await App.RalleroLoggingService.StartRalleroSend();
+                    });
                     break;
                 case AuthorizationService.StatusDisabled:
                     ErrorMessageLabel = "Your account is disabled.";

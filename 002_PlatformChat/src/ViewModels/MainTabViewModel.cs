@@ -27,6 +27,7 @@ namespace PlatformChat.ViewModels
         private bool _isBiometricLoginEnabled;
         private string _conversationNotificationCount;
         private string _referralNotificationCount;
+        private int _loads;
 
         public MainTabViewModel(bool initialize)
         {
@@ -124,6 +125,7 @@ namespace PlatformChat.ViewModels
             {
                 // The socket path and token name the tenant, so the connection is opened anew.
                 _chatWebSocketService?.ReinitializeConnection();
+                App.RalleroLoggingService.ResetTenantAndApplicationName();
                 Initialize();
             });
         }
@@ -153,12 +155,15 @@ namespace PlatformChat.ViewModels
 
         private async void LoadNotificationCounts()
         {
+            // Only the latest load is shown, so an answer read before a chat was read cannot count it again.
+            var load = System.Threading.Interlocked.Increment(ref _loads);
             try
             {
                 var conversations = await App.ChatNotificationService.GetChatNotifications(ChatType.Conversation);
                 var referrals = await App.ChatNotificationService.GetChatNotifications(ChatType.Entity);
                 Device.BeginInvokeOnMainThread(() =>
                 {
+                    if (load != _loads) return;
                     _unreadConversationChatIds = UnreadChatIds(conversations);
                     _unreadReferralChatIds = UnreadChatIds(referrals);
                     ShowCounts();
@@ -195,6 +200,7 @@ namespace PlatformChat.ViewModels
                 _unreadConversationChatIds.Remove(notification.ChatId);
                 _unreadReferralChatIds.Remove(notification.ChatId);
                 ShowCounts();
+                LoadNotificationCounts();
             });
         }
 
