@@ -1,10 +1,25 @@
 using PlatformChat.Models.User;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace PlatformChat.Utility
 {
     public static class SearchUtil
     {
+        /// <summary>
+        /// The tenant's users matching the text; no text asks for every user of the tenant.
+        /// </summary>
+        public static Task<List<User>> SearchUsers(string searchText)
+        {
+            var criteria = new PlatformUserSearchCriteria();
+            if (!string.IsNullOrWhiteSpace(searchText))
+            {
+                CreateSearchCriteriaForText(searchText, criteria);
+            }
+            return App.ChatUserService.SearchUsers(criteria);
+        }
+
         /// <summary>
         /// Fills name criteria in place. One word matches either name ("ANY"); two or more words
         /// require both ("ALL"), taking "Smith, John" as family then given and "John Smith" as

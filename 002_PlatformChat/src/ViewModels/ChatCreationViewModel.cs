@@ -77,13 +77,7 @@ namespace PlatformChat.ViewModels
 
         private async void SearchUsers(string searchText)
         {
-            // No name criteria asks for every user of the tenant.
-            var criteria = new PlatformUserSearchCriteria();
-            if (!string.IsNullOrWhiteSpace(searchText))
-            {
-                SearchUtil.CreateSearchCriteriaForText(searchText, criteria);
-            }
-            var users = await App.ChatUserService.SearchUsers(criteria);
+            var users = await SearchUtil.SearchUsers(searchText);
             UserCollection.AddRange(users.Where(user => user.UserId != App.AuthService.UserInfo.UserId
                 && UserCollection.All(listed => listed.UserId != user.UserId)).ToList());
         }
