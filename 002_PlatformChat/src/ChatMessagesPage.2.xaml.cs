@@ -1,8 +1,10 @@
 using PlatformChat.CustomTemplate;
 using PlatformChat.Utility;
+using PlatformChat.ViewModels;
 using Syncfusion.XForms.TabView;
 using System.Collections.Generic;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace PlatformChat
 {

@@ -1,4 +1,9 @@
+using System.Collections.Immutable;
+using PlatformChat.Models;
+using PlatformChat.Models.User;
+using PlatformChat.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 
 namespace PlatformChat

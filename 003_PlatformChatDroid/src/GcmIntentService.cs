@@ -1,6 +1,5 @@
 using Android.App;
 using Android.Content;
-using Android.Content.PM;
 using Android.Media;
 using Android.OS;
 using Android.Widget;

@@ -1,13 +1,11 @@
 using Android.App;
-using Android.Content.PM;
 using Android.OS;
 using PlatformChat.Droid.Service;
 using PlatformChat.Service;
 
 namespace PlatformChat.Droid
 {
-    [Activity(Label = "PlatformChat", Icon = "@drawable/icon", MainLauncher = true,
-        ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize)]
+    [Activity(Label = "PlatformChat", Icon = "@drawable/icon", MainLauncher = true)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         private const string NotificationChannelId = "com.jalverix.platform.platformchat.notification";

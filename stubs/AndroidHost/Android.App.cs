@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.Content;
-using Android.Content.PM;
 using Android.OS;
 
 namespace Android.App
@@ -65,8 +64,6 @@ namespace Android.App
         public string Icon { get; set; }
 
         public bool MainLauncher { get; set; }
-
-        public ConfigChanges ConfigurationChanges { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -139,16 +139,3 @@ namespace Android.Content
             Actions.Contains(intent.Action) && intent.Categories.All(c => Categories?.Contains(c) == true);
     }
 }
-
-namespace Android.Content.PM
-{
-    [Flags]
-    public enum ConfigChanges
-    {
-        Orientation = 0x80,
-        ScreenLayout = 0x100,
-        UiMode = 0x200,
-        ScreenSize = 0x400,
-        SmallestScreenSize = 0x800
-    }
-}

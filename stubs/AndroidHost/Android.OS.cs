@@ -98,7 +98,7 @@ namespace Android.OS
                 lock (this)
                 {
                     if (_held == 0)
-                        throw new InvalidOperationException("WakeLock under-locked " + Tag);
+                        throw new InvalidOperationException("Released more often than acquired: " + Tag);
                     ReleaseCount++;
                     _held--;
                 }

@@ -15,13 +15,11 @@ namespace AndroidHost
         private static bool _subscribed;
         private readonly Action<string> _answer;
 
-        private Dialog(Page page, string title, string message, string accept, string cancel, IEnumerable<string> buttons, Action<string> answer)
+        private Dialog(Page page, string title, string message, IEnumerable<string> buttons, Action<string> answer)
         {
             Page = page;
             Title = title;
             Message = message;
-            AcceptButton = accept;
-            CancelButton = cancel;
             Buttons = buttons.Where(b => b != null).ToArray();
             _answer = answer;
         }
@@ -31,13 +29,6 @@ namespace AndroidHost
         public string Title { get; }
 
         public string Message { get; }
-
-        /// <summary>
-        /// The alert's accept button (null on an action sheet).
-        /// </summary>
-        public string AcceptButton { get; }
-
-        public string CancelButton { get; }
 
         /// <summary>
         /// The buttons in the order shown (an action sheet's destruction, its buttons, then cancel).
@@ -69,10 +60,6 @@ namespace AndroidHost
             });
         }
 
-        public void Accept() => Answer(AcceptButton);
-
-        public void Cancel() => Answer(CancelButton);
-
         /// <summary>
         /// As an activity loads the app: the pages' dialog signals are listened to, and an earlier activity's dialogs are gone.
         /// </summary>
@@ -84,9 +71,9 @@ namespace AndroidHost
                 return;
             _subscribed = true;
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (page, args) =>
-                Show(new Dialog(page, args.Title, args.Message, args.Accept, args.Cancel, new[] { args.Accept, args.Cancel }, text => args.SetResult(text == args.Accept))));
+                Show(new Dialog(page, args.Title, args.Message, new[] { args.Accept, args.Cancel }, text => args.SetResult(text == args.Accept))));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, Page.ActionSheetSignalName, (page, args) =>
-                Show(new Dialog(page, args.Title, null, null, args.Cancel, new[] { args.Destruction }.Concat(args.Buttons).Append(args.Cancel), args.SetResult)));
+                Show(new Dialog(page, args.Title, null, new[] { args.Destruction }.Concat(args.Buttons).Append(args.Cancel), args.SetResult)));
         }
 
         private static void Show(Dialog dialog)

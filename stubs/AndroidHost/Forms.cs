@@ -73,7 +73,9 @@ namespace Xamarin.Forms
 
         public IIsolatedStorageFile GetUserStoreForApplication() => new ApplicationStore();
 
-        public void OpenUriAction(Uri uri) => AndroidHost.Host.OpenUri(uri);
+        public void OpenUriAction(Uri uri)
+        {
+        }
 
         /// <summary>
         /// Runs the callback on the main thread after each interval for as long as it returns true.
@@ -193,7 +195,7 @@ namespace Xamarin.Forms
     /// </summary>
     internal sealed class PropertiesDeserializer : IDeserializer
     {
-        private const string StoreFile = "PropertyStore.forms";
+        private const string StoreFile = "properties.xml";
         private static readonly DataContractSerializer Serializer = new DataContractSerializer(typeof(Dictionary<string, object>));
 
         public async Task<IDictionary<string, object>> DeserializePropertiesAsync()

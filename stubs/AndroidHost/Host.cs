@@ -24,7 +24,6 @@ namespace AndroidHost
         private static readonly Dictionary<Type, ServiceWorker> RunningServices = new Dictionary<Type, ServiceWorker>();
         private static readonly ConcurrentDictionary<string, string> SecureSettings = new ConcurrentDictionary<string, string>();
         private static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
-        private static readonly ConcurrentQueue<Uri> OpenedUriQueue = new ConcurrentQueue<Uri>();
 
         static Host()
         {
@@ -55,19 +54,12 @@ namespace AndroidHost
 
         public static Activity CurrentActivity { get; private set; }
 
-        public static Thread MainThread => Looper.Thread;
-
         public static bool IsMainThread => Thread.CurrentThread == Looper.Thread;
 
         /// <summary>
         /// Exceptions that escaped the main thread's queue or a service, as would crash an app on a device.
         /// </summary>
         public static IReadOnlyList<Exception> Errors => UnhandledErrors.ToArray();
-
-        /// <summary>
-        /// The URIs the app asked the system to open.
-        /// </summary>
-        public static IReadOnlyList<Uri> OpenedUris => OpenedUriQueue.ToArray();
 
         /// <summary>
         /// The dialogs showing (alerts and action sheets the pages asked for), oldest first, until answered.
@@ -274,8 +266,6 @@ namespace AndroidHost
                 worker.Tail = worker.Tail.ContinueWith(_ => worker.Handle(intent.Copy(), intent.Component), TaskScheduler.Default);
             }
         }
-
-        internal static void OpenUri(Uri uri) => OpenedUriQueue.Enqueue(uri);
 
         /// <summary>
         /// The app asked to quit: its activity pauses and finishes.

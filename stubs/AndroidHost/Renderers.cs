@@ -10,7 +10,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
 [assembly: ExportRenderer(typeof(Entry), typeof(EntryRenderer))]
-[assembly: ExportRenderer(typeof(ScrollView), typeof(ScrollViewRenderer))]
 
 namespace Xamarin.Forms
 {
@@ -248,38 +247,6 @@ namespace Xamarin.Forms.Platform.Android
                 Control.Text = Element.Text;
             else if (e.PropertyName == Entry.PlaceholderProperty.PropertyName)
                 Control.Hint = Element.Placeholder;
-        }
-    }
-
-    /// <summary>
-    /// Carries out the ScrollView's scroll requests at once, within its content, and reports them finished.
-    /// </summary>
-    public class ScrollViewRenderer : ViewRenderer<ScrollView, global::Android.Views.View>
-    {
-        public ScrollViewRenderer(Context context) : base(context)
-        {
-        }
-
-        protected override global::Android.Views.View CreateNativeControl() => new global::Android.Views.View(Context);
-
-        protected override void OnElementChanged(ElementChangedEventArgs<ScrollView> e)
-        {
-            base.OnElementChanged(e);
-            if (e.OldElement != null)
-                ((IScrollViewController)e.OldElement).ScrollToRequested -= OnScrollToRequested;
-            if (e.NewElement != null)
-                ((IScrollViewController)e.NewElement).ScrollToRequested += OnScrollToRequested;
-        }
-
-        private void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
-        {
-            var controller = (IScrollViewController)Element;
-            var position = e.Mode == ScrollToMode.Element
-                ? controller.GetScrollPositionForElement((VisualElement)e.Element, e.Position)
-                : new Point(e.ScrollX, e.ScrollY);
-            double Within(double value, double content, double view) => Math.Max(0, view > 0 ? Math.Min(value, content - view) : value);
-            controller.SetScrolledPosition(Within(position.X, Element.ContentSize.Width, Element.Width), Within(position.Y, Element.ContentSize.Height, Element.Height));
-            controller.SendScrollFinished();
         }
     }
 

@@ -84,7 +84,6 @@ namespace ChatService
         private long _nextChatId = 1;
         private long _nextMessageId = 1;
 
-        public IReadOnlyList<Tenant> Tenants { get { lock (Lock) return TenantList.ToList(); } }
         public IReadOnlyList<UserRecord> Users { get { lock (Lock) return UserList.ToList(); } }
         public IReadOnlyList<ChatRecord> Chats { get { lock (Lock) return ChatList.ToList(); } }
         public IReadOnlyList<DeviceRecord> Devices { get { lock (Lock) return DeviceList.ToList(); } }

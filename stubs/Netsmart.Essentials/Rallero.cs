@@ -88,15 +88,6 @@ namespace Netsmart.Essentials.Xam.Rallero.Rigging
             MessagingCenter.Subscribe<object>(this, configuration.SendLogEventName, sender => SendLogsAsync());
         }
 
-        public int PendingCount
-        {
-            get
-            {
-                lock (_pending)
-                    return _pending.Count;
-            }
-        }
-
         public bool IsAvailable()
         {
             return !string.IsNullOrWhiteSpace(_configuration.ApiToken) && !string.IsNullOrWhiteSpace(_configuration.RalleroSource);
@@ -114,7 +105,7 @@ namespace Netsmart.Essentials.Xam.Rallero.Rigging
             Enqueue(ToLog(name, message, parameters, LogSeverity.INFO));
         }
 
-        public async Task SendLogsAsync()
+        private async Task SendLogsAsync()
         {
             await _sendLock.WaitAsync().ConfigureAwait(false);
             try

@@ -5,8 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using AndroidHost;
 using PlatformChat.Droid;
@@ -14,13 +12,13 @@ using Xamarin.Forms;
 
 var once = args.Contains("--once");
 var quiet = new[] { "--Logging:LogLevel:Default=Warning" };
-var collectorUrl = "http://127.0.0.1:" + FreePort();
-var collector = new Collector.CollectorApp(new[] { "--urls", collectorUrl }.Concat(quiet).ToArray());
+var collector = new Collector.CollectorApp(new[] { "--urls", "http://127.0.0.1:0" }.Concat(quiet).ToArray());
 collector.App.StartAsync().GetAwaiter().GetResult();
+var collectorUrl = collector.App.Urls.First();
 Environment.SetEnvironmentVariable("RALLERO_SDK_URL", collectorUrl);
-var chatUrl = "http://127.0.0.1:" + FreePort();
-var chat = new ChatService.ChatServiceApp(new[] { "--urls", chatUrl }.Concat(quiet).ToArray());
+var chat = new ChatService.ChatServiceApp(new[] { "--urls", "http://127.0.0.1:0" }.Concat(quiet).ToArray());
 chat.App.StartAsync().GetAwaiter().GetResult();
+var chatUrl = chat.App.Urls.First();
 Environment.SetEnvironmentVariable("CHAT_SERVICE_URL", chatUrl + "/chat-service");
 Console.WriteLine($"collector {collectorUrl}, chat service {chatUrl}/chat-service");
 
@@ -65,12 +63,3 @@ static string Describe()
 
 static IEnumerable<Element> Descendants(Element root) =>
     ((IElementController)root).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
-static int FreePort()
-{
-    var listener = new TcpListener(IPAddress.Loopback, 0);
-    listener.Start();
-    var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-    listener.Stop();
-    return port;
-}

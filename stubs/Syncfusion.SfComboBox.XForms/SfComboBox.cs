@@ -105,7 +105,7 @@ namespace Syncfusion.XForms.ComboBox
             }
         }
 
-        public string GetDisplayText(object item)
+        private string GetDisplayText(object item)
         {
             if (item == null || string.IsNullOrEmpty(DisplayMemberPath))
                 return item?.ToString();
@@ -125,16 +125,6 @@ namespace Syncfusion.XForms.ComboBox
             var tokens = ChosenItems();
             if (!tokens.Contains(item))
                 SelectedItem = tokens.Concat(new[] { item }).ToList();
-        }
-
-        /// <summary>
-        /// Removes a token as its delete button does (Token mode).
-        /// </summary>
-        public void RemoveToken(object item)
-        {
-            var tokens = ChosenItems();
-            if (tokens.Remove(item))
-                SelectedItem = tokens;
         }
 
         /// <summary>

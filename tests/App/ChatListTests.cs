@@ -77,13 +77,18 @@ namespace PlatformChat.Tests.App
         private readonly int _errors = Host.Errors.Count;
 
         /// <summary>
-        /// Checks nothing crashed on the main thread, then logs out (closing the socket) from the list: the apps of
-        /// earlier tests still hear LOGOUT, and over a pushed page their handlers would race this one's.
+        /// Backs out to the list as a user does (a chat page stops listening as it closes), checks nothing crashed on the
+        /// main thread, then logs out (closing the socket) from the list: the apps of earlier tests still hear LOGOUT,
+        /// and over a pushed page their handlers would race this one's.
         /// </summary>
         private void LogOut()
         {
+            for (Page page; !((page = Host.RunOnMainThread(() => Shell.Current.CurrentPage)) is ChatsPage || page is ReferralChatsPage);)
+            {
+                Host.PressBack();
+                Until(() => Shell.Current.CurrentPage != page, "leaving " + page.GetType().Name);
+            }
             Assert.Empty(Host.Errors.Skip(_errors));
-            Host.RunOnMainThreadAsync(() => Shell.Current.Navigation.PopToRootAsync(false)).GetAwaiter().GetResult();
             Host.RunOnMainThread(() => PlatformChat.App.AppEventService.SendAppLogOutEvent());
             Until(() => Application.Current.MainPage is LoginPage, "the login page");
         }
@@ -364,10 +369,10 @@ namespace PlatformChat.Tests.App
         [Fact]
         public void A12_AMessageInTheOpenChatLeavesTheBadgeDown()
         {
-            var chatId = NewChat();
+            var (chatId, closed) = (NewChat(), new[] { NewChat(), NewChat() });
             var shell = LogInAsDan();
             var (page, model) = ShowList(shell, 0);
-            Until(() => Listed(model, chatId) != null, "the chat");
+            Until(() => closed.Append(chatId).All(id => Listed(model, id) != null), "the chats");
             var before = UnreadChats("CONVERSATION");
             Until(() => BadgeCount(shell, 0) == before, "the badge as the service counts");
             Tap(page, Listed(model, chatId));
@@ -375,9 +380,12 @@ namespace PlatformChat.Tests.App
 
             Post(chatId, Unique("seen at once"));
             Until(() => Stands.Chat.Store.Unread(chatId, Dan) == 0, "the chat read at the service");
-            // Nothing more is awaited: the badge must still be down once the counts reloaded on the way have come back.
-            System.Threading.Thread.Sleep(1000);
-            Assert.Equal((before, 0L), (BadgeCount(shell, 0), Host.RunOnMainThread(() => Listed(model, chatId).NotificationCount)));
+            // Events come in order and only counts loaded after both posts below hold both chats: once the badge shows
+            // them, the open chat's message has been handled and the counts loaded before it was read are gone.
+            foreach (var id in closed)
+                Post(id, Unique("unseen"));
+            Until(() => BadgeCount(shell, 0) == before + 2, "the two closed chats counted");
+            Assert.Equal((before + 2, 0L), (BadgeCount(shell, 0), Host.RunOnMainThread(() => Listed(model, chatId).NotificationCount)));
             LogOut();
         }
     }

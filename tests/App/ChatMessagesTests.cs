@@ -111,7 +111,7 @@ namespace PlatformChat.Tests.App
             Until(() => ShownIds(model).SequenceEqual(all.TakeLast(20)), "the newest page after resuming");
             ScrollToTop(page);
             Until(() => ShownIds(model).SequenceEqual(all.TakeLast(40)), "older messages above after resuming");
-            SignOut(errorsChecked: false); // RESUME also reaches chat pages earlier tests left open, for chats not this user's
+            SignOut();
         }
 
         [Fact]
@@ -311,7 +311,7 @@ namespace PlatformChat.Tests.App
         /// Backs out to the list as a user does (a chat page stops listening as it closes), checks nothing failed on the
         /// main thread meanwhile, and logs out as the lists' back button does, closing the session's socket.
         /// </summary>
-        private void SignOut(bool errorsChecked = true)
+        private void SignOut()
         {
             var shell = Host.RunOnMainThread(() => Shell.Current);
             for (Page page; !((page = Host.RunOnMainThread(() => shell.CurrentPage)) is ChatsPage);)
@@ -319,8 +319,7 @@ namespace PlatformChat.Tests.App
                 Host.PressBack();
                 Until(() => shell.CurrentPage != page, "leaving " + page.GetType().Name);
             }
-            if (errorsChecked)
-                Assert.Empty(Host.Errors.Skip(_errors));
+            Assert.Empty(Host.Errors.Skip(_errors));
             Host.RunOnMainThread(() => global::PlatformChat.App.AppEventService.SendAppLogOutEvent());
             Until(() => Application.Current.MainPage is LoginPage, "the login page");
         }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using AndroidHost;
 using PlatformChat.Tests.Support;
 using PlatformChat.ViewModels;
@@ -15,7 +16,7 @@ namespace PlatformChat.Tests.App
     /// </summary>
     public class LoginTests
     {
-        private static string StoredFlag => LoginPageViewModel.RetrieveUseBiometricsFlag().Result;
+        private static Task<string> StoredFlag() => LoginPageViewModel.RetrieveUseBiometricsFlag();
 
         [Theory]
         [InlineData("anna.berg", "anna-pass", null)]
@@ -64,27 +65,27 @@ namespace PlatformChat.Tests.App
         }
 
         [Fact]
-        public void A2_BiometricLoginIsOfferedSwitchedInTheFlyoutAndLogsInOnTheNextLaunch()
+        public async Task A2_BiometricLoginIsOfferedSwitchedInTheFlyoutAndLogsInOnTheNextLaunch()
         {
             var original = CrossFingerprint.Current;
             var sensor = new StandInFingerprint(AuthenticationType.Fingerprint, accepts: true);
             try
             {
                 CrossFingerprint.Current = sensor;
-                LoginPageViewModel.UpdateUseBiometricsFlag(string.Empty).Wait();
+                await LoginPageViewModel.UpdateUseBiometricsFlag(string.Empty);
                 AppDriver.Launch();
                 AppDriver.TypeCredentialsAndTapLogin("cara.diaz", "cara-pass");
                 AppDriver.AnswerDialog("Fingerprint Login?", "Yes");
                 AppDriver.Until(() => Application.Current.MainPage is AppShell, "AppShell");
-                Assert.Equal("True", StoredFlag);
+                Assert.Equal("True", await StoredFlag());
 
                 var shell = (AppShell)AppDriver.MainPage;
                 var toggle = AppDriver.Find<Switch>(Host.RunOnMainThread(() => ((IShellController)shell).FlyoutHeader)).Single();
                 AppDriver.Until(() => toggle.IsToggled, "the flyout switch on");
                 Host.RunOnMainThread(() => toggle.IsToggled = false);
-                Assert.Equal("False", StoredFlag);
+                Assert.Equal("False", await StoredFlag());
                 Host.RunOnMainThread(() => toggle.IsToggled = true);
-                Assert.Equal("True", StoredFlag);
+                Assert.Equal("True", await StoredFlag());
                 Assert.Empty(sensor.Prompts);
                 // Logged out without the sensor, or the login page the log-out shows would prompt at once.
                 CrossFingerprint.Current = original;
@@ -101,21 +102,21 @@ namespace PlatformChat.Tests.App
             finally
             {
                 CrossFingerprint.Current = original;
-                LoginPageViewModel.UpdateUseBiometricsFlag("False").Wait();
+                await LoginPageViewModel.UpdateUseBiometricsFlag("False");
             }
         }
 
         [Fact]
-        public void A2_ASensorThatRefusesLeavesLoginPage()
+        public async Task A2_ASensorThatRefusesLeavesLoginPage()
         {
             var original = CrossFingerprint.Current;
             var sensor = new StandInFingerprint(AuthenticationType.Fingerprint, accepts: false);
             try
             {
                 CrossFingerprint.Current = sensor;
-                LoginPageViewModel.UpdateStoredUsername("anna.berg").Wait();
-                LoginPageViewModel.UpdateStoredPassword("anna-pass").Wait();
-                LoginPageViewModel.UpdateUseBiometricsFlag("True").Wait();
+                await LoginPageViewModel.UpdateStoredUsername("anna.berg");
+                await LoginPageViewModel.UpdateStoredPassword("anna-pass");
+                await LoginPageViewModel.UpdateUseBiometricsFlag("True");
                 AppDriver.Launch();
                 AppDriver.Until(() => sensor.Prompts.Count == 1, "the prompt");
                 // A login that went ahead would be in progress or done by now.
@@ -125,7 +126,7 @@ namespace PlatformChat.Tests.App
             finally
             {
                 CrossFingerprint.Current = original;
-                LoginPageViewModel.UpdateUseBiometricsFlag("False").Wait();
+                await LoginPageViewModel.UpdateUseBiometricsFlag("False");
             }
         }
     }

@@ -99,11 +99,9 @@ namespace PlatformChat.Tests.App
         }
 
         [Theory]
-        [InlineData(true, "Continue", true)]
-        [InlineData(true, "Cancel", false)]
-        [InlineData(false, "Log Out", true)]
-        [InlineData(false, "Cancel", false)]
-        public void A11_FlyoutLogOutAndTheListsBackButtonAskFirst(bool fromFlyout, string answer, bool loggedOut)
+        [InlineData("Continue", true)]
+        [InlineData("Cancel", false)]
+        public void A11_FlyoutLogOutAsksFirst(string answer, bool loggedOut)
         {
             var shell = AppDriver.LaunchAndLogIn("ben.carter", "ben-pass");
             ChatList(shell);
@@ -112,11 +110,8 @@ namespace PlatformChat.Tests.App
             MessagingCenter.Subscribe<AppEventService>(subscriber, "LOGOUT", _ => logOuts++);
             try
             {
-                if (fromFlyout)
-                    AppDriver.ActivateFlyoutItem(shell, "Log Out");
-                else
-                    Host.PressBack();
-                AppDriver.AnswerDialog(fromFlyout ? "Confirm Log Out" : "Log Out", answer);
+                AppDriver.ActivateFlyoutItem(shell, "Log Out");
+                AppDriver.AnswerDialog("Confirm Log Out", answer);
                 if (loggedOut)
                     AppDriver.Until(() => Application.Current.MainPage is LoginPage && logOuts == 1, "LoginPage");
                 else

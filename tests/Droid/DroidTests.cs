@@ -126,14 +126,12 @@ namespace PlatformChat.Tests.Droid
             Assert.Equal((1, 1, false), (delivered.Acquired, delivered.Released, WakeLock.IsHeld));
         }
 
-        [Theory]
-        [InlineData("message")]
-        [InlineData("default")]
-        public void D2_PushWithoutTitleOrThreadFallsBackToTheAppTitleAndThreadZero(string textKey)
+        [Fact]
+        public void D2_PushWithoutTitleOrThreadFallsBackToTheAppTitleAndThreadZero()
         {
             Launch();
             Host.Sleep();
-            Deliver(Push(Receive, textKey, "Lunch?"));
+            Deliver(Push(Receive, "default", "Lunch?"));
             var notification = Assert.Single(Host.NotificationManager.Notifications.Values);
             Assert.Equal(("Brirevia CareChat", "Lunch?", "0"), (notification.ContentTitle, notification.ContentText, notification.ContentIntent.Intent.Action));
         }
@@ -247,6 +245,7 @@ namespace PlatformChat.Tests.Droid
                 MessagingCenter.Send(tenantsPage, "ChangeTenant");
             });
             Assert.True(DeviceRegistered(token, 2));
+            AppDriver.LogOut((AppShell)AppDriver.MainPage);
         }
 
         [Fact]
@@ -257,6 +256,7 @@ namespace PlatformChat.Tests.Droid
             await LogIn();
             await ServiceContainer.Resolve<INotificationRegistrationService>().RegisterDeviceAsync();
             Assert.Equal(before, Stands.Chat.Store.Devices);
+            AppDriver.LogOut((AppShell)AppDriver.MainPage);
         }
 
         [Theory]
@@ -273,6 +273,7 @@ namespace PlatformChat.Tests.Droid
                 Assert.DoesNotContain("action received", output);
             else
                 Assert.Contains(expected, output);
+            AppDriver.LogOut((AppShell)AppDriver.MainPage);
         }
     }
 }

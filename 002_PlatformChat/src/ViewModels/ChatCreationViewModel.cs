@@ -29,9 +29,6 @@ namespace PlatformChat.ViewModels
             }
         }
 
-        /// <summary>
-        /// Setting a text also asks the service for matching users and offers those not yet listed.
-        /// </summary>
         public string UserSearchText
         {
             get => _userSearchText;
@@ -39,7 +36,6 @@ namespace PlatformChat.ViewModels
             {
                 _userSearchText = value;
                 OnPropertyChanged(nameof(UserSearchText));
-                SearchUsers(value);
             }
         }
 

@@ -560,7 +560,7 @@ namespace PlatformChat.ViewModels
                 Messages.Add(viewMessage);
             }
 
-            RefreshScrollDown.Invoke();
+            RefreshScrollDown?.Invoke();
             Task.Run(() => CalculateCurrentViewVariablesAsync(ChatComponent));
         }
 

@@ -5,6 +5,7 @@ using PlatformChat.Models.Chat.Notification;
 using PlatformChat.Models.Chat.Participant;
 using PlatformChat.Models.EventBus;
 using PlatformChat.Service;
+using PlatformChat.Utility;
 using PlatformChat.Utility.Extensions;
 using System;
 using System.Collections.Generic;
@@ -81,7 +82,7 @@ namespace PlatformChat.ViewModels
             _swipeViews.Add(swipeView);
         }
 
-        public void ClearSubscriptions()
+        private void ClearSubscriptions()
         {
             MessagingCenter.Unsubscribe<ChatWebSocketService, Chat>(this, EventBusMessageType.Chat);
             MessagingCenter.Unsubscribe<ChatWebSocketService, Chat>(this, EventBusMessageType.UpdateChat);
@@ -91,7 +92,7 @@ namespace PlatformChat.ViewModels
             MessagingCenter.Unsubscribe<AppEventService, ChatNotification>(this, AppEventType.AppChatRead);
             MessagingCenter.Unsubscribe<AppEventService>(this, AppEventType.AppResume);
             MessagingCenter.Unsubscribe<AppEventService>(this, AppEventType.AppLogOut);
-            MessagingCenter.Unsubscribe<TenantsPage>(this, "ChangeTenant");
+            MessagingCenter.Unsubscribe<TenantsPage>(this, ViewModelMessageNames.ChangeTenant);
         }
 
         protected virtual Task<IList<Chat>> GetChats(long start)
@@ -140,7 +141,7 @@ namespace PlatformChat.ViewModels
                 (_, notification) => OnMainThread(() => UpdateNotificationCount(notification)));
             MessagingCenter.Subscribe<AppEventService>(this, AppEventType.AppResume, _ => OnMainThread(() => ReloadChats()));
             MessagingCenter.Subscribe<AppEventService>(this, AppEventType.AppLogOut, _ => ClearSubscriptions());
-            MessagingCenter.Subscribe<TenantsPage>(this, "ChangeTenant", _ => ReloadChats());
+            MessagingCenter.Subscribe<TenantsPage>(this, ViewModelMessageNames.ChangeTenant, _ => ReloadChats());
         }
 
         private static void OnMainThread(Action action)

@@ -1,5 +1,4 @@
 using Android.App;
-using Android.Content.PM;
 using PlatformChat.Models.Push;
 using PlatformChat.Service;
 using System;
