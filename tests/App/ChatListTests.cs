@@ -215,11 +215,13 @@ namespace PlatformChat.Tests.App
             Until(() => model.Chats.Count == 20, "the first page");
             Assert.Null(Listed(model, ids[0]));
 
-            var text = Unique("from page two");
-            Post(ids[0], text);
+            // Two messages close together: both arrive while the main thread is busy, so the app fetches the chat for each.
+            var (first, newest) = (Unique("from page two"), Unique("right after"));
+            Host.RunOnMainThread(() => { Post(ids[0], first); Post(ids[0], newest); });
             Until(() => model.Chats.Count == 21 && model.Chats[0].ChatId == ids[0], "the chat fetched on top");
             var chat = Listed(model, ids[0]);
-            Assert.Equal((text, 2L, true), Host.RunOnMainThread(() => (chat.RecentMessageDisplayText, chat.NotificationCount, chat.HasNotifications)));
+            Until(() => chat.RecentMessageDisplayText == newest, "the newest message in its row", 5);
+            Assert.Equal((3L, true, 21), Host.RunOnMainThread(() => (chat.NotificationCount, chat.HasNotifications, model.Chats.Distinct().Count())));
 
             Host.RunOnMainThread(() => model.LoadMoreChatsCommand.Execute(null));
             var expected = StoreOrder(2, Dan, "CONVERSATION").Take(41).ToList();

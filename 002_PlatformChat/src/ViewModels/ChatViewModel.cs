@@ -179,11 +179,22 @@ namespace PlatformChat.ViewModels
             var chat = FindChat(message.ChatId);
             if (chat == null)
             {
-                // A chat that is not loaded yet is fetched with its unread count and put on top.
+                // A chat that is not loaded yet is fetched with its unread count and put on top. Fetches for messages
+                // close together overlap: the first one back is listed, the one for the newest message sets its row.
                 var newChat = await App.ChatService.GetChatById(message.ChatId, 0);
                 if (newChat == null) return;
-                newChat.LatestMessage = message;
-                AddChat(newChat);
+                chat = FindChat(message.ChatId);
+                if (chat == null)
+                {
+                    newChat.LatestMessage = message;
+                    AddChat(newChat);
+                }
+                else if (chat.LatestMessage?.ChatMessageId < message.ChatMessageId)
+                {
+                    chat.LatestMessage = message;
+                    chat.NotificationCount = newChat.NotificationCount;
+                    chat.HasNotifications = chat.CalculateHasNotifications();
+                }
                 return;
             }
             chat.LatestMessage = message;
