@@ -1,7 +1,5 @@
 using Android.App;
 using Android.OS;
-using PlatformChat.Droid.Service;
-using PlatformChat.Service;
 
 namespace PlatformChat.Droid
 {
@@ -14,10 +12,6 @@ namespace PlatformChat.Droid
         {
             base.OnCreate(savedInstanceState);
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
-
-            ServiceContainer.Register<IDeviceInstallationService>(() => new DeviceInstallationService());
-            ServiceContainer.Register<INotificationRegistrationService>(() => new NotificationRegistrationService());
-            ServiceContainer.Register<IPushNotificationActionService>(() => new PushNotificationActionService());
 
             // Android drops notifications on a channel that was never created.
             var notificationManager = (NotificationManager)GetSystemService(NotificationService);

@@ -15,7 +15,15 @@ namespace Android.App
 
     public class Application
     {
+        protected Application(IntPtr javaReference, Runtime.JniHandleOwnership transfer)
+        {
+        }
+
         public static Context Context => AndroidHost.Host.ApplicationContext;
+
+        public virtual void OnCreate()
+        {
+        }
     }
 
     public class Activity : Context
@@ -54,6 +62,11 @@ namespace Android.App
         protected abstract void OnHandleIntent(Intent intent);
 
         internal void HandleIntent(Intent intent) => OnHandleIntent(intent);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ApplicationAttribute : Attribute
+    {
     }
 
     [AttributeUsage(AttributeTargets.Class)]

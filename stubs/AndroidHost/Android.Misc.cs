@@ -227,6 +227,11 @@ namespace Android.Widget
 
 namespace Android.Runtime
 {
+    public enum JniHandleOwnership
+    {
+        DoNotTransfer = 0
+    }
+
     public static class ResourceIdManager
     {
         /// <summary>

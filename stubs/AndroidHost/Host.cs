@@ -24,6 +24,7 @@ namespace AndroidHost
         private static readonly Dictionary<Type, ServiceWorker> RunningServices = new Dictionary<Type, ServiceWorker>();
         private static readonly ConcurrentDictionary<string, string> SecureSettings = new ConcurrentDictionary<string, string>();
         private static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
+        private static Android.App.Application _application;
 
         static Host()
         {
@@ -138,6 +139,7 @@ namespace AndroidHost
         /// </summary>
         public static Activity Launch(Type activityType, Bundle savedInstanceState = null) => RunOnMainThread(() =>
         {
+            CreateApplication();
             var activity = (Activity)Activator.CreateInstance(activityType, true);
             CurrentActivity = activity;
             activity.Create(savedInstanceState);
@@ -171,6 +173,7 @@ namespace AndroidHost
         /// </summary>
         public static IReadOnlyList<BroadcastReceiver> SendBroadcast(Intent intent) => RunOnMainThread(() =>
         {
+            CreateApplication();
             var receivers = new List<BroadcastReceiver>();
             foreach (var type in HostAssemblies().SelectMany(LoadableTypes)
                 .Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && !t.IsAbstract))
@@ -258,6 +261,7 @@ namespace AndroidHost
         /// </summary>
         internal static void StartService(Intent intent)
         {
+            CreateApplication();
             lock (RunningServices)
             {
                 if (!RunningServices.TryGetValue(intent.Component, out var worker))
@@ -274,6 +278,19 @@ namespace AndroidHost
         {
             CurrentActivity?.Pause();
             CurrentActivity = null;
+        });
+
+        /// <summary>
+        /// As Android at the process's start, before its first activity, broadcast or service: the app's [Application]
+        /// class is created once, on the main thread, and its OnCreate runs.
+        /// </summary>
+        private static void CreateApplication() => RunOnMainThread(() =>
+        {
+            if (_application != null)
+                return;
+            var type = HostAssemblies().SelectMany(LoadableTypes).FirstOrDefault(t => t.GetCustomAttribute<ApplicationAttribute>() != null);
+            _application = type == null ? null : (Android.App.Application)Activator.CreateInstance(type, IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
+            _application?.OnCreate();
         });
 
         internal static void Report(Exception e)

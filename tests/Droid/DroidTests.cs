@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
@@ -144,6 +145,11 @@ namespace PlatformChat.Tests.Droid
             Assert.Equal("token-d3", ServiceContainer.Resolve<IDeviceInstallationService>().Token);
             Deliver(Push(Register, "device_identifier", "token-bad", "error", "SERVICE_NOT_AVAILABLE"));
             Assert.Equal("token-d3", ServiceContainer.Resolve<IDeviceInstallationService>().Token);
+
+            // Back on LoginPage finishes the activity; the app opened again still holds the token.
+            Host.PressBack();
+            Launch();
+            Assert.Equal("token-d3", ServiceContainer.Resolve<IDeviceInstallationService>().Token);
         }
 
         [Fact]
@@ -151,11 +157,12 @@ namespace PlatformChat.Tests.Droid
         {
             Launch();
             Host.Sleep();
+            var token = ServiceContainer.Resolve<IDeviceInstallationService>().Token;
             var delivered = Deliver(new Intent(Intent.ActionBootCompleted));
             Assert.Equal(Result.Ok, Assert.IsType<GcmBootReceiver>(Assert.Single(delivered.Receivers)).ResultCode);
             Assert.Equal((1, 1, false), (delivered.Acquired, delivered.Released, WakeLock.IsHeld));
             Assert.Empty(Host.NotificationManager.Notifications);
-            Assert.Null(ServiceContainer.Resolve<IDeviceInstallationService>().Token);
+            Assert.Equal(token, ServiceContainer.Resolve<IDeviceInstallationService>().Token);
         }
 
         [Fact]
@@ -232,9 +239,12 @@ namespace PlatformChat.Tests.Droid
         [Fact]
         public async Task A14_LoginAndTenantSwitchRegisterTheDeviceWithTheChatService()
         {
-            Launch();
+            // The token arrives before the app is launched, as after a reboot or a refresh while it is closed. The host
+            // finds the installed app among the loaded assemblies, so the app's assembly is loaded first.
+            RuntimeHelpers.RunClassConstructor(typeof(MainApplication).TypeHandle);
             var token = "token-" + Guid.NewGuid();
             Deliver(Push(Register, "device_identifier", token));
+            Launch();
             await LogIn();
             Assert.True(DeviceRegistered(token, 1));
 
@@ -252,6 +262,7 @@ namespace PlatformChat.Tests.Droid
         public async Task A14_WithoutATokenNothingIsPosted()
         {
             Launch();
+            ServiceContainer.Resolve<IDeviceInstallationService>().Token = null;
             var before = Stands.Chat.Store.Devices;
             await LogIn();
             await ServiceContainer.Resolve<INotificationRegistrationService>().RegisterDeviceAsync();
