@@ -50,9 +50,6 @@ namespace Collector
             try
             {
                 array = JsonDocument.Parse(body).RootElement;
-                // The SDK sends its JSON array as a JSON string holding the array text.
-                if (array.ValueKind == JsonValueKind.String)
-                    array = JsonDocument.Parse(array.GetString()).RootElement;
             }
             catch (JsonException e)
             {
