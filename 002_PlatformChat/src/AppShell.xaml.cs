@@ -62,7 +62,8 @@ namespace PlatformChat
 
         void SetupSubscriptions()
         {
-            _notificationRegistrationService.RegisterDeviceAsync().ContinueWith(task => Console.WriteLine("Device Registered"));
+            _notificationRegistrationService.RegisterDeviceAsync().ContinueWith(task =>
+                Console.WriteLine(task.IsFaulted ? $"Device registration failed: {task.Exception.GetBaseException().Message}" : "Device Registered"));
 
             //invoked when a user has changed their tenant
             MessagingCenter.Subscribe<TenantsPage>(this, "ChangeTenant", (sender) =>

@@ -42,13 +42,12 @@ namespace PlatformChat
         async void OnCreateChat(object sender, EventArgs e)
         {
             Routing.RegisterRoute(nameof(ChatMessagesPage), typeof(ChatMessagesPage));
-            // SelectedUserCollection is mutated in place, so the current user is appended on every
-            // tap; a second tap before navigation completes adds them twice.
-            _chatCreationViewModel.SelectedUserCollection.Add(_chatCreationViewModel.CurrentUser);
-            var selectedUserCollection = JsonConvert.SerializeObject(_chatCreationViewModel.SelectedUserCollection);
-            // The participant list travels as raw JSON in the query string, and the receiving page
-            // must parse the ChatParticipants parameter back into users.
-            await Shell.Current.GoToAsync($"{nameof(ChatMessagesPage)}?ChatParticipants={selectedUserCollection}");
+            // The current user joins a copy, so the selection stays as picked for a later tap.
+            var participants = new List<User>(_chatCreationViewModel.SelectedUserCollection) { _chatCreationViewModel.CurrentUser };
+            var selectedUserCollection = JsonConvert.SerializeObject(participants);
+            // The participant list travels as escaped JSON in the query string, and the receiving
+            // page unescapes the ChatParticipants parameter and parses it back into users.
+            await Shell.Current.GoToAsync($"{nameof(ChatMessagesPage)}?ChatParticipants={Uri.EscapeDataString(selectedUserCollection)}");
         }
 
     }

@@ -132,11 +132,11 @@ namespace PlatformChat {
             Routing.RegisterRoute("ChatParticipantsInsertPage", typeof(ChatParticipantsInsertPage));
             var selectedChatParticipants = _chatMessagesViewModel.SelectedChat.Participants.Select(participant => participant.User).ToList();
             var queryJson = Newtonsoft.Json.JsonConvert.SerializeObject(selectedChatParticipants);
-            // The current participants are passed to the insert page as JSON in the query string,
-            // together with the chat id.
+            // The current participants are passed to the insert page as escaped JSON in the query
+            // string, together with the chat id.
             await Shell.Current.GoToAsync($"{"ChatParticipantsInsertPage"}"
                                           + $"?ChatId={_chatMessagesViewModel.SelectedChat.ChatId}"
-                                          + $"&ChatParticipants={queryJson}");
+                                          + $"&ChatParticipants={Uri.EscapeDataString(queryJson)}");
         }
 
 
@@ -164,26 +164,38 @@ namespace PlatformChat {
             var currentMessage = string.Copy(_messageBody.Text);
             var newMessage = CreateNewMessage(currentMessage);
             // The editor is cleared before the network call; the text to send is already held in
-            // currentMessage.
+            // currentMessage, and goes back into the editor when the service does not take it.
             _messageBody.Text = "";
 
             if (_chatMessagesViewModel.SelectedChat != null)
             {
                 newMessage.ChatId = _chatMessagesViewModel.SelectedChat.ChatId;
-                await App.ChatMessageService.CreateMessage(newMessage);
-                App.RalleroLoggingService.Log(RalleroEventType.SendMessage, "N/A", false);
-                MessagingCenter.Send<ChatMessagesPage, ChatMessage>(this, "CreateChatMessage", newMessage);
+                if (await App.ChatMessageService.CreateMessage(newMessage) == null)
+                {
+                    _messageBody.Text = currentMessage;
+                }
+                else
+                {
+                    App.RalleroLoggingService.Log(RalleroEventType.SendMessage, "N/A", false);
+                    MessagingCenter.Send<ChatMessagesPage, ChatMessage>(this, "CreateChatMessage", newMessage);
+                }
             }
             else
             {
                 // With no selected chat, the message travels inside the new chat, and the returned
                 // chat is then loaded as the current context.
                 var chat = await CreateNewChat(newMessage);
-                
-                App.RalleroLoggingService.Log(RalleroEventType.CreateNewChat, "N/A", false);
-                App.RalleroLoggingService.Log(RalleroEventType.SendMessage, "N/A", false);
-                
-                _chatMessagesViewModel.LoadChatContext(chat);
+                if (chat == null)
+                {
+                    _messageBody.Text = currentMessage;
+                }
+                else
+                {
+                    App.RalleroLoggingService.Log(RalleroEventType.CreateNewChat, "N/A", false);
+                    App.RalleroLoggingService.Log(RalleroEventType.SendMessage, "N/A", false);
+
+                    _chatMessagesViewModel.LoadChatContext(chat);
+                }
             }
 
 
@@ -303,10 +315,10 @@ namespace PlatformChat {
             }
             else
             {
-                // Height is 60 per row below five matches, otherwise fixed at 200; for example 3
-                // matches give 180 and 7 matches give 200.
+                // Height is 60 per row below five matches, at most 200, otherwise fixed at 200; for
+                // example 3 matches give 180 and 4 or 7 matches give 200.
                 displayParticipantsHeight = _chatMessagesViewModel.DisplayChatParticipants?.Count < MinimumParticipantsCount
-                    ? _chatMessagesViewModel.DisplayChatParticipants.Count * HeightMultiplayer
+                    ? Math.Min(_chatMessagesViewModel.DisplayChatParticipants.Count * HeightMultiplayer, TaggableListMaxHeight)
                     : (TaggableListMaxHeight);
             }
 

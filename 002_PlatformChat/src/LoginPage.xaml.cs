@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
 using PlatformChat.ViewModels;
@@ -17,13 +18,13 @@ namespace PlatformChat
             InitializeComponent();
             LoginPageViewModel = new LoginPageViewModel();
             BindingContext = LoginPageViewModel;
-            TryBiometricLogin();
+            _ = TryBiometricLogin();
         }
 
         /// <summary>
-        /// Attempts to login with biometrics
+        /// Attempts to login with biometrics; true when the prompt accepted the user and the login started
         /// </summary>
-        private async void TryBiometricLogin()
+        private async Task<bool> TryBiometricLogin()
         {
             //You can't sideload an app onto a device after you have used TestFlight, so this needs to be checked here
             if (Device.RuntimePlatform == "iOS")
@@ -58,8 +59,10 @@ namespace PlatformChat
                     LoginPageViewModel.Username = await LoginPageViewModel.RetrieveStoredUsername();
                     LoginPageViewModel.Password = await LoginPageViewModel.RetrieveStoredPassword();
                     LoginPageViewModel.OnLogin();
+                    return true;
                 }
             }
+            return false;
         }
 
         private async void DoLogin()
@@ -87,9 +90,12 @@ namespace PlatformChat
             }
             else if (bool.Parse(useBiometricsFlag) && !string.IsNullOrEmpty(passwordStored))
             {
-                // With biometrics enabled and a password stored, the button goes straight to the
-                // biometric prompt instead of using the typed credentials.
-                TryBiometricLogin();
+                // With biometrics enabled and a password stored, the button goes to the biometric
+                // prompt first; the typed credentials are used when it is unavailable or refuses.
+                if (!await TryBiometricLogin())
+                {
+                    LoginPageViewModel.OnLogin();
+                }
             }
             else
             {

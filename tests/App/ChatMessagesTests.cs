@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -17,6 +18,8 @@ using Xamarin.Forms;
 using Xunit;
 using static PlatformChat.Tests.Support.AppDriver;
 using User = PlatformChat.Models.User.User;
+using ChatMessage = PlatformChat.Models.Chat.Message.ChatMessage;
+using ChatWebSocketService = PlatformChat.Service.ChatWebSocketService;
 
 namespace PlatformChat.Tests.App
 {
@@ -53,6 +56,12 @@ namespace PlatformChat.Tests.App
 
             ScrollToTop(page);
             Until(() => ShownIds(model).SequenceEqual(all.TakeLast(40)), "older messages above");
+
+            // An edit of the newest message, as the socket hands it on, replaces the bottom row.
+            var edited = new ChatMessage { ChatMessageId = all[^1], ChatId = 3, CreatedId = 3, Body = "Edited " + Guid.NewGuid(), Edited = true, UpdatedCount = 1 };
+            Host.RunOnMainThread(() => MessagingCenter.Send(new ChatWebSocketService(), "update_chat_message", edited));
+            Until(() => Host.RunOnMainThread(() => ((ChatViewMessage)model.Messages.Last()).Text.Spans[0].Text) == "Edited ", "the edit in the bottom row");
+            Assert.Equal(all.TakeLast(40), ShownIds(model));
             SignOut();
         }
 
@@ -115,16 +124,57 @@ namespace PlatformChat.Tests.App
         }
 
         [Fact]
+        public void A6_MessagesMissedInTheBackgroundShowInOrderOnResumeAndOlderOnesStillLoad()
+        {
+            var chatId = CreateChat(FreshGroups().First());
+            var page = Open(LaunchAndLogIn("anna.berg", "anna-pass"), chatId);
+            var model = Model(page);
+            Until(() => ShownIds(model).Length == 1, "the kick-off message");
+
+            Host.Sleep();
+            // Posted as if the socket were down meanwhile: the app hears of them only on resuming.
+            var newMessage = typeof(global::ChatService.ChatStore).GetMethod("NewMessage", BindingFlags.Instance | BindingFlags.NonPublic);
+            lock (Stands.Chat.Store.Lock)
+                for (var i = 0; i < 25; i++)
+                    newMessage.Invoke(Stands.Chat.Store, new object[] { Stands.Chat.Store.Chat(chatId), 2L, "Missed " + i, new JsonArray(), DateTime.UtcNow.AddSeconds(i) });
+            Host.Resume();
+            var all = VisibleIds(chatId, Anna);
+            Until(() => ShownIds(model).SequenceEqual(all.TakeLast(20)), "the newest page in order after resuming");
+            ScrollToTop(page);
+            Until(() => ShownIds(model).SequenceEqual(all), "the older messages above");
+            SignOut();
+        }
+
+        [Fact]
         public void A7_ANewChatOfPickedUsersIsCreatedByItsFirstMessage()
         {
             var group = FreshGroups().First();
             var text = "Welcome " + Guid.NewGuid();
+            var renamed = Stands.Chat.Store.Users.Single(u => u.UserId == group[0]);
+            var familyName = renamed.FamilyName;
+            lock (Stands.Chat.Store.Lock)
+                renamed.FamilyName += " & Sons";
+            var title = string.Join(", ", group.Select(Name));
             var shell = LaunchAndLogIn("anna.berg", "anna-pass");
-            var page = StartChat(shell, group);
+            ChatMessagesPage page;
+            try
+            {
+                StartChat(shell, group);
+                // Back on the picker and Done again: the same users, with the current user once.
+                Host.PressBack();
+                Done(Shown<ChatCreationPage>(shell));
+                page = Shown<ChatMessagesPage>(shell);
+            }
+            finally
+            {
+                lock (Stands.Chat.Store.Lock)
+                    renamed.FamilyName = familyName;
+            }
             var model = Model(page);
             Until(() => model.Participants != null, "the look-up for an existing chat");
-            Assert.Equal((false, string.Join(", ", group.Select(Name)), 0),
+            Assert.Equal((false, title, 0),
                 Host.RunOnMainThread(() => (model.SelectedChat != null, model.Title, model.Messages.Count)));
+            Assert.Equal(group.Append(Anna).OrderBy(id => id), Host.RunOnMainThread(() => model.Participants.Select(u => u.UserId).OrderBy(id => id).ToArray()));
 
             Type(Find<Editor>(page).Single(), text);
             Tap(SendButton(page));
@@ -136,6 +186,45 @@ namespace PlatformChat.Tests.App
             Until(() => ShownIds(model).SequenceEqual(new[] { message.ChatMessageId }), "the first message shown");
             Host.PressBack();
             Until(() => shell.CurrentPage is ChatsPage list && ((ChatViewModel)list.BindingContext).Chats.Any(c => c.ChatId == chat.ChatId), "the list with the new chat");
+            SignOut();
+        }
+
+        [Fact]
+        public void A6_A7_AMessageTheServiceDoesNotTakeGoesBackIntoTheEditor()
+        {
+            var page = StartChat(LaunchAndLogIn("anna.berg", "anna-pass"), FreshGroups().First());
+            var model = Model(page);
+            Until(() => model.Participants != null, "the look-up for an existing chat");
+            var editor = Find<Editor>(page).Single();
+            var url = typeof(global::PlatformChat.Service.ChatService).GetField("ChatServiceUrl", BindingFlags.Instance | BindingFlags.NonPublic);
+            var messageUrl = typeof(global::PlatformChat.Service.ChatMessageService).GetField("ChatServiceUrl", BindingFlags.Instance | BindingFlags.NonPublic);
+            var chats = global::PlatformChat.App.ChatService;
+            var messages = global::PlatformChat.App.ChatMessageService;
+
+            void SendUnreachable(object service, FieldInfo field, string text)
+            {
+                var live = (string)field.GetValue(service);
+                field.SetValue(service, "http://127.0.0.1:9/chats");
+                try
+                {
+                    Type(editor, text);
+                    Tap(SendButton(page));
+                    Until(() => editor.Text == text && SendButton(page).TextColor == (Color)Application.Current.Resources["AppIconColor"], "the text back in the editor");
+                }
+                finally
+                {
+                    field.SetValue(service, live);
+                }
+                Host.RunOnMainThread(() => editor.Text = "");
+            }
+
+            SendUnreachable(chats, url, "First " + Guid.NewGuid());
+            Type(editor, "Hello " + Guid.NewGuid());
+            Tap(SendButton(page));
+            Until(() => model.SelectedChat?.ChatId != null, "the new chat");
+            var second = "Second " + Guid.NewGuid();
+            SendUnreachable(messages, messageUrl, second);
+            Assert.Single(Stands.Chat.Store.Messages(Host.RunOnMainThread(() => model.SelectedChat.ChatId.Value)));
             SignOut();
         }
 

@@ -107,7 +107,7 @@ namespace PlatformChat.Tests.App
         }
 
         [Fact]
-        public async Task A2_ASensorThatRefusesLeavesLoginPage()
+        public async Task A2_ASensorThatRefusesLeavesLoginPageAndTheTypedCredentialsLogIn()
         {
             var original = CrossFingerprint.Current;
             var sensor = new StandInFingerprint(AuthenticationType.Fingerprint, accepts: false);
@@ -122,6 +122,13 @@ namespace PlatformChat.Tests.App
                 // A login that went ahead would be in progress or done by now.
                 var page = Assert.IsType<LoginPage>(AppDriver.MainPage);
                 Assert.Equal((false, null), Host.RunOnMainThread(() => (page.LoginPageViewModel.IsLoginInProgress, (object)PlatformChatApp.AuthService.UserInfo)));
+
+                // The login button prompts again, then logs in with the typed credentials.
+                AppDriver.TypeCredentialsAndTapLogin("cara.diaz", "cara-pass");
+                AppDriver.Until(() => Application.Current.MainPage is AppShell, "AppShell");
+                Assert.Equal((2, 3L), (sensor.Prompts.Count, PlatformChatApp.AuthService.UserInfo.UserId));
+                CrossFingerprint.Current = original;
+                AppDriver.LogOut((AppShell)AppDriver.MainPage);
             }
             finally
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Threading;
 using AndroidHost;
 using PlatformChat.Models.Chat.Message;
 using PlatformChat.Models.Tenant;
@@ -75,6 +76,30 @@ namespace PlatformChat.Tests.App
             .Select(r => r.Record)
             .Where(r => r.GetProperty("Category_2").GetString() == eventName && r.GetProperty("Timestamp").GetDateTime().ToUniversalTime() >= since)
             .ToList();
+
+        /// <summary>Fires every timer the host holds at once and counts the sends that the current logging service asks for.</summary>
+        private static int SendsWhenEveryTimerFires()
+        {
+            var service = PlatformChatApp.RalleroLoggingService;
+            var sends = 0;
+            var subscriber = new object();
+            MessagingCenter.Subscribe<object>(subscriber, "SendRalleroEvent", sender => sends += sender == service ? 1 : 0);
+            try
+            {
+                var timers = (HashSet<Timer>)typeof(Host).Assembly.GetType("Xamarin.Forms.AndroidPlatformServices")
+                    .GetField("Timers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                lock (timers)
+                    foreach (var timer in timers)
+                        timer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+                AppDriver.Until(() => Host.RunOnMainThread(() => sends) > 0, "a send");
+                Thread.Sleep(500);
+                return Host.RunOnMainThread(() => sends);
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<object>(subscriber, "SendRalleroEvent");
+            }
+        }
 
         private static (string Tenant, string Email, string UserId) Tags(JsonElement record) =>
             (record.GetProperty("Category_1").GetString(), record.GetProperty("AccountName").GetString(),
@@ -190,6 +215,7 @@ namespace PlatformChat.Tests.App
             shell = (AppShell)AppDriver.MainPage;
             SwitchToTheOtherTenant(shell);
             AppDriver.Until(() => SendTimerRunning, "the send timer");
+            Assert.Equal(1, SendsWhenEveryTimerFires());
             Host.RunOnMainThread(() => PlatformChatApp.RalleroLoggingService.Log(RalleroEventType.CreateNewChat));
             Host.Sleep();
             AppDriver.Until(() => LogsSince(since, "CreateNewChat").Count == 1, "the CreateNewChat record at the collector");

@@ -28,7 +28,7 @@ namespace PlatformChat.Service
 
         /// <summary>
         /// The sub-source reads ReferralManager.Name while this static initializer runs, which is
-        /// before the static constructor assigns the name.
+        /// before the static constructor assigns the name; the static constructor copies it again.
         /// </summary>
         public static readonly IRalleroConfiguration RalleroConfiguration = new RalleroConfiguration
         {
@@ -63,6 +63,7 @@ namespace PlatformChat.Service
         };
 
         private bool _timerIsActive;
+        private int _timerGeneration;
 
         public RalleroLoggingService(IAppSettings appSettings, IRalleroService ralleroService) :
             base(appSettings)
@@ -79,9 +80,10 @@ namespace PlatformChat.Service
         static RalleroLoggingService()
         {
             // Runs after the field initializers above, so RalleroConfiguration was built before
-            // this name was set. ResetTenantAndApplicationName copies the name again later.
+            // this name was set and takes it here. ResetTenantAndApplicationName copies it again later.
             ReferralManager.ApplicationId = 2;
             ReferralManager.Name = "Referral Manager";
+            RalleroConfiguration.RalleroSubSource = ReferralManager.Name;
         }
 
         public async Task StartRalleroSend()
@@ -94,13 +96,15 @@ namespace PlatformChat.Service
                 await ResetTenantAndApplicationName();
 
             _timerIsActive = true;
+            var generation = ++_timerGeneration;
             // Device.StartTimer keeps firing while the callback returns true, so clearing
-            // _timerIsActive stops it within one interval.
+            // _timerIsActive, or starting a newer timer, stops it within one interval.
             Device.StartTimer(TimeSpan.FromSeconds(RalleroSendIntervalSeconds), () =>
             {
-                if (_timerIsActive)
+                var isCurrent = _timerIsActive && generation == _timerGeneration;
+                if (isCurrent)
                     SendToRallero();
-                return _timerIsActive;
+                return isCurrent;
             });
         }
 

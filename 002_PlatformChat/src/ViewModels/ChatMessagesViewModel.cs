@@ -468,7 +468,7 @@ namespace PlatformChat.ViewModels
                 _isRefreshable = true;
                 // A first page shorter than Limit means there is nothing older to fetch, so
                 // pull-to-load-more is turned off. With 12 messages, 0 + 20 > 12 disables it.
-                if (_start + Limit > ChatMessages?.Count)
+                if (_start + Limit > messages.Count)
                 {
                     _isRefreshable = false;
                 }
@@ -529,9 +529,9 @@ namespace PlatformChat.ViewModels
                    var messageUser = chat.Participants.FirstOrDefault(chatParticipant =>
                        chatParticipant.UserId == message.CreatedId)?.User;
                    ChatViewMessage viewMessage = GetViewMessageForChatMessage(message, messageUser);
-                   // Inserting at index 0 reverses the order, so Messages.AddRange receives the
-                   // batch with the newest message first.
-                   newMessages.Insert(0, viewMessage);
+                   // The batch keeps the fetched order, oldest first, so the newest message ends
+                   // at the bottom.
+                   newMessages.Add(viewMessage);
                }
             }
             Messages.AddRange(newMessages);
@@ -747,9 +747,9 @@ namespace PlatformChat.ViewModels
             // The size of this page is kept so LoadMoreItems can scroll to the first message that
             // was already on screen before the prepend.
             _currentMessagesCount = messages.Count;
-            ChatMessages.AddRange(messages);
-            // The page goes both into ChatMessages and, one at a time, to the top of Messages, so
-            // the oldest message of the page ends up at index 0.
+            ChatMessages.InsertRange(0, messages.AsEnumerable().Reverse());
+            // The page goes both to the top of ChatMessages, oldest first, and, one at a time, to
+            // the top of Messages, so the oldest message of the page ends up at index 0 of both.
             GenerateMessages(SelectedChat, messages);
         }
         private ChatViewMessage GetViewMessageForChatMessage(ChatMessage chatMessage, User messageUser)
