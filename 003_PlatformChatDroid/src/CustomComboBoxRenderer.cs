@@ -20,6 +20,7 @@ namespace PlatformChat.Droid
         private const int StrokeWidthPx = 2;
         private const int TopPaddingPx = 8;
         private const string FocusColorKey = "LighterBlueColor";
+        private System.EventHandler<FocusChangedEventArgs> _focusChanged;
 
         public CustomComboBoxRenderer(Android.Content.Context context) : base(context)
         {
@@ -30,7 +31,11 @@ namespace PlatformChat.Droid
         {
             base.OnElementChanged(element);
 
-            if (this.Control != null)
+            // The element this renderer leaves no longer drives its border.
+            if (element.OldElement != null)
+                element.OldElement.FocusChanged -= _focusChanged;
+
+            if (this.Control != null && element.NewElement != null)
             {
                 // Only the top padding is replaced, leaving the other three sides as the base
                 // renderer set them.
@@ -44,7 +49,7 @@ namespace PlatformChat.Droid
 
                 // The lambda reuses the same drawable for every focus change, so each branch
                 // resets both fill and stroke rather than relying on the previous state.
-                element.NewElement.FocusChanged += (sender, args) =>
+                element.NewElement.FocusChanged += _focusChanged = (sender, args) =>
                 {
                     if (Control.IsFocused)
                     {

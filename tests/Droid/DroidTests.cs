@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +16,9 @@ using PlatformChat.Droid;
 using PlatformChat.Droid.Service;
 using PlatformChat.Service;
 using PlatformChat.Tests.Support;
+using Syncfusion.XForms.ComboBox;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 using AColor = Android.Graphics.Color;
 using Application = Xamarin.Forms.Application;
@@ -192,6 +195,13 @@ namespace PlatformChat.Tests.Droid
             Assert.Equal((AColor.White, new AColor(0x00, 0x76, 0xA8)), (box.FillColor, box.StrokeColor));
             Host.RunOnMainThread(() => combo.Unfocus());
             Assert.Equal((false, AColor.White, AColor.LightGray), (combo.IsFocused, box.FillColor, box.StrokeColor));
+
+            // Detached from its element, the renderer leaves the border as it was when the element's focus changes.
+            Assert.True(Host.RunOnMainThread(() => combo.Focus()));
+            Host.RunOnMainThread(() => typeof(CustomComboBoxRenderer).GetMethod("OnElementChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Host.GetRenderer(combo), new object[] { new ElementChangedEventArgs<SfComboBox>(combo, null) }));
+            Host.RunOnMainThread(() => combo.Unfocus());
+            Assert.Equal(new AColor(0x00, 0x76, 0xA8), box.StrokeColor);
         }
 
         [Fact]
