@@ -25,13 +25,13 @@ namespace Rallero.SDK.DCS2.Core
         /// </summary>
         static RalleroSDKClient()
         {
-            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? EnumExtensions.GetValue(APIEnvironment.PROD);
+            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? EnumExtensions.GetDescription(APIEnvironment.PROD);
             try
             {
                 var sdkToken = ConfigurationManager.AppSettings["RalleroSDKToken"];
                 if (sdkToken != null)
                 {
-                    _token = sdkToken.ToString();
+                    _token = sdkToken;
                 }
             }
             catch (ConfigurationErrorsException)
@@ -55,7 +55,7 @@ namespace Rallero.SDK.DCS2.Core
         /// </summary>
         public static void SetEnvironment(APIEnvironment apiEnvironment)
         {
-            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? apiEnvironment.GetValue();
+            _env = Environment.GetEnvironmentVariable("RALLERO_SDK_URL") ?? apiEnvironment.GetDescription();
         }
 
         

@@ -25,8 +25,8 @@ namespace Rallero.SDK.DCS2.Core.Models
         public string ServerName { get; set; }
         public string Scope { get; set; }
         /// <summary>
-        /// Entries are merged into the metric's top-level JSON; keys matching property names can
-        /// produce duplicates.
+        /// Entries are merged into the metric's top-level JSON; a key that repeats a property
+        /// name or another key makes the post throw.
         /// </summary>
         public Dictionary<string, string> Fields { get; set; }
 

@@ -18,11 +18,11 @@ namespace Rallero.SDK.DCS2.Core.Models
         DEV_HTTP
     }
 
+    /// <summary>
+    /// Sent by member name, so renaming a member changes the value posted.
+    /// </summary>
     public enum LogSeverity
     {
-        /// <summary>
-        /// Sent by member name, so renaming a member changes the value posted.
-        /// </summary>
         TRACE,
         DEBUG,
         INFO,

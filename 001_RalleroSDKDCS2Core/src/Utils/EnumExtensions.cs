@@ -26,7 +26,7 @@ namespace Rallero.SDK.DCS2.Core.Utils
         /// <summary>
         /// Returns null when the member has no Description attribute.
         /// </summary>
-        internal static string GetValue(this Enum value)
+        internal static string GetDescription(this Enum value)
         {
 
             var descriptionAttribute = value.GetAttribute<DescriptionAttribute>();
