@@ -27,15 +27,15 @@ namespace PlatformChat.Droid
 
         }
 
-        protected override void OnElementChanged(ElementChangedEventArgs<SfComboBox> element)
+        protected override void OnElementChanged(ElementChangedEventArgs<SfComboBox> e)
         {
-            base.OnElementChanged(element);
+            base.OnElementChanged(e);
 
             // The element this renderer leaves no longer drives its border.
-            if (element.OldElement != null)
-                element.OldElement.FocusChanged -= _focusChanged;
+            if (e.OldElement != null)
+                e.OldElement.FocusChanged -= _focusChanged;
 
-            if (this.Control != null && element.NewElement != null)
+            if (this.Control != null && e.NewElement != null)
             {
                 // Only the top padding is replaced, leaving the other three sides as the base
                 // renderer set them.
@@ -49,7 +49,7 @@ namespace PlatformChat.Droid
 
                 // The lambda reuses the same drawable for every focus change, so each branch
                 // resets both fill and stroke rather than relying on the previous state.
-                element.NewElement.FocusChanged += _focusChanged = (sender, args) =>
+                e.NewElement.FocusChanged += _focusChanged = (sender, args) =>
                 {
                     if (Control.IsFocused)
                     {
@@ -57,14 +57,11 @@ namespace PlatformChat.Droid
                         {
                             // If the resource is missing or is not a Forms colour, the border
                             // simply keeps whatever it showed before focus.
-                            bool hasColor = Xamarin.Forms.Application.Current.Resources.TryGetValue(FocusColorKey, out var focusColorObj);
-
-                            if (hasColor && focusColorObj is Xamarin.Forms.Color focusColor)
+                            if (Xamarin.Forms.Application.Current.Resources.TryGetValue(FocusColorKey, out var focusColorObj)
+                                && focusColorObj is Xamarin.Forms.Color focusColor)
                             {
-                                Color focusAndroidColor = focusColor.ToAndroid();
-
                                 textBoxBorder.SetColor(DefaultBackgroundColor);
-                                textBoxBorder.SetStroke(StrokeWidthPx, focusAndroidColor);
+                                textBoxBorder.SetStroke(StrokeWidthPx, focusColor.ToAndroid());
                                 this.Control.Background = textBoxBorder;
                             }
                         }

@@ -12,7 +12,7 @@ namespace PlatformChat.Droid
     public class GcmIntentService : IntentService
     {
         static readonly object Lock = new object();
-        static PowerManager.WakeLock _sWakeLock;
+        static PowerManager.WakeLock _wakeLock;
 
         IDeviceInstallationService _deviceInstallationService;
         public IDeviceInstallationService DeviceInstallationService => _deviceInstallationService ??
@@ -27,16 +27,16 @@ namespace PlatformChat.Droid
         {
             lock (Lock)
             {
-                if (_sWakeLock == null)
+                if (_wakeLock == null)
                 {
-                    var pm = PowerManager.FromContext(context);
-                    _sWakeLock = pm?.NewWakeLock(WakeLockFlags.Partial, "CareChat WakeLock Tag");
+                    var powerManager = PowerManager.FromContext(context);
+                    _wakeLock = powerManager?.NewWakeLock(WakeLockFlags.Partial, "CareChat WakeLock Tag");
                 }
             }
 
             // Acquired before starting the service so the device cannot sleep between this
             // receiver returning and the intent being handled.
-            _sWakeLock?.Acquire();
+            _wakeLock?.Acquire();
             intent.SetClass(context, typeof(GcmIntentService));
             context.StartService(intent);
 
@@ -67,9 +67,9 @@ namespace PlatformChat.Droid
                 {
                     // Checking IsHeld avoids releasing a lock that was never acquired, such as
                     // when the power manager was unavailable.
-                    if (_sWakeLock != null && _sWakeLock.IsHeld)
+                    if (_wakeLock != null && _wakeLock.IsHeld)
                     {
-                        _sWakeLock.Release();
+                        _wakeLock.Release();
                     }
                 }
             }
@@ -77,12 +77,12 @@ namespace PlatformChat.Droid
 
         void HandleRegistration(Intent intent)
         {
-            string id = intent.GetStringExtra("device_identifier");
+            string token = intent.GetStringExtra("device_identifier");
             string error = intent.GetStringExtra("error");
             // The token is stored only when no error extra came with the registration.
             if (string.IsNullOrEmpty(error))
             {
-                DeviceInstallationService.Token = id;
+                DeviceInstallationService.Token = token;
             }
         }
 
@@ -95,10 +95,10 @@ namespace PlatformChat.Droid
                 var title = extras?.GetString("title") ?? "Brirevia CareChat";
                 // Takes the first of body, message or default that is present; it may still be
                 // null.
-                var mess = extras?.GetString("body") ?? extras?.GetString("message") ?? extras?.GetString("default");
+                var body = extras?.GetString("body") ?? extras?.GetString("message") ?? extras?.GetString("default");
                 // A missing thread id becomes "0".
-                var id = extras?.GetString("thread-id") ?? extras?.GetString("thread-id") ?? "0";
-                ShowNotification(title, mess, id);
+                var threadId = extras?.GetString("thread-id") ?? "0";
+                ShowNotification(title, body, threadId);
             }
         }
 
@@ -110,10 +110,10 @@ namespace PlatformChat.Droid
             // conversation.
             intent.SetAction(threadId);
 
-            // Request code 0 with UpdateCurrent means every notification shares one pending
-            // intent, whose extras are replaced by the latest message.
+            // Request code 0 with UpdateCurrent gives one pending intent per thread id (the action),
+            // whose extras are replaced by that thread's latest message.
             PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent);
-            Notification.Builder notificationBuilder = new Notification.Builder(this, "com.jalverix.platform.platformchat.notification")
+            Notification.Builder notificationBuilder = new Notification.Builder(this, MainActivity.NotificationChannelId)
                        .SetAutoCancel(true)
                        .SetContentIntent(pendingIntent)
                        .SetContentTitle(title)

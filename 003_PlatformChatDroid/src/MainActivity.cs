@@ -6,7 +6,7 @@ namespace PlatformChat.Droid
     [Activity(Label = "PlatformChat", Icon = "@drawable/icon", MainLauncher = true)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
-        private const string NotificationChannelId = "com.jalverix.platform.platformchat.notification";
+        internal const string NotificationChannelId = "com.jalverix.platform.platformchat.notification";
 
         protected override void OnCreate(Bundle savedInstanceState)
         {

@@ -12,7 +12,7 @@ namespace PlatformChat.Droid.Service
         /// Compared against DeviceInfo.Version, so 2.2 is the lowest Android version accepted;
         /// anything below makes GetDeviceInstallation throw.
         /// </summary>
-        static readonly Version PushNotificationsSupported = new Version(2, 2);
+        static readonly Version MinimumPushNotificationsVersion = new Version(2, 2);
 
         static string DeviceModel()
         {
@@ -24,7 +24,7 @@ namespace PlatformChat.Droid.Service
         /// <summary>
         /// If notifications are supported by this running app.
         /// </summary>
-        public bool NotificationsSupported => DeviceInfo.Version >= PushNotificationsSupported;
+        public bool NotificationsSupported => DeviceInfo.Version >= MinimumPushNotificationsVersion;
 
         public string GetDeviceId()
         {
@@ -48,14 +48,13 @@ namespace PlatformChat.Droid.Service
             {
                 System.Console.WriteLine("Unable to resolve token for GCM");
             }
-            UserDevice userDevice = new UserDevice
+            return new UserDevice
             {
                 DeviceIdentifier = GetDeviceId(),
                 Platform = "gcm",
                 DeviceToken = Token,
                 DeviceType = DeviceModel()
             };
-            return userDevice;
         }
         /// <summary>
         /// Checks run in order, so an outdated version wins over a null token; with a supported
@@ -66,7 +65,7 @@ namespace PlatformChat.Droid.Service
             if (!NotificationsSupported)
             {
                 return
-                    $"Your Android version is outdated. Notifications are supported on Android 2.2 and above. You are running {DeviceInfo.Version.Major}.{DeviceInfo.Version.Minor}.";
+                    $"Your Android version is outdated. Notifications are supported on Android {MinimumPushNotificationsVersion} and above. You are running {DeviceInfo.Version.Major}.{DeviceInfo.Version.Minor}.";
             }
             if (Token == null)
             {
