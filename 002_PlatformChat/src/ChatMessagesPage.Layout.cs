@@ -96,7 +96,7 @@ namespace PlatformChat
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 HeightRequest = 20,
-                Text = "\uF234",
+                Text = FontAwesomeIcons.UserPlusIcon,
                 FontSize = 20,
                 FontFamily = FindResource<string>("AppFontAwesomeSolid"),
                 TextColor = FindResource<Color>("AppPrimaryColor")
@@ -121,7 +121,7 @@ namespace PlatformChat
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 HeightRequest = 20,
-                Text = "\uF1F6",
+                Text = FontAwesomeIcons.BellSlashIcon,
                 FontSize = 20,
                 FontFamily = FindResource<string>("AppFontAwesomeRegular"),
                 TextColor = FindResource<Color>("AppPrimaryColor")
@@ -134,7 +134,7 @@ namespace PlatformChat
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
                 HeightRequest = 20,
-                Text = "\uF0F3",
+                Text = FontAwesomeIcons.BellIcon,
                 FontSize = 20,
                 FontFamily = FindResource<string>("AppFontAwesomeSolid"),
                 TextColor = FindResource<Color>("AppPrimaryColor")
@@ -278,7 +278,7 @@ namespace PlatformChat
             SendButton = new Label
             {
                 Padding = new Thickness(5),
-                Text = "\uF1D8",
+                Text = FontAwesomeIcons.PaperPlaneIcon,
                 FontFamily = FindResource<string>("AppFontAwesomeSolid"),
                 FontSize = 25,
                 TextColor = FindResource<Color>("AppIconColor"),

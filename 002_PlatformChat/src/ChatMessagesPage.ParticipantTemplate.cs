@@ -1,3 +1,4 @@
+using PlatformChat.Utility;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -17,7 +18,7 @@ namespace PlatformChat
                 VerticalOptions = LayoutOptions.Center,
                 FontSize = 30.0,
                 TextColor = Color.Black,
-                Text = "\uF2BD",
+                Text = FontAwesomeIcons.CircledPersonIcon,
                 FontFamily = (string)FindResource("AppFontAwesomeSolid")
             };
 
@@ -69,7 +70,7 @@ namespace PlatformChat
             var divider = new BoxView
             {
                 HeightRequest = 1.0,
-                BackgroundColor = new Color(0.800000011920929, 0.800000011920929, 0.800000011920929, 1.0),
+                BackgroundColor = new Color(0.8, 0.8, 0.8, 1.0),
                 VerticalOptions = LayoutOptions.End
             };
 

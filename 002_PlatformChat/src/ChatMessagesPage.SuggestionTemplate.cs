@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using PlatformChat.Models;
 using PlatformChat.Models.User;
+using PlatformChat.Utility;
 using PlatformChat.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -8,8 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PlatformChat
 {
-    #region locals
-
     public partial class ChatMessagesPage : ContentPage
     {
         private DataTemplate CreateSuggestionTemplate()
@@ -57,7 +56,7 @@ namespace PlatformChat
                     HorizontalOptions = LayoutOptions.Start,
                     VerticalOptions = LayoutOptions.Center,
                     FontSize = 30,
-                    Text = "\uF2BD",
+                    Text = FontAwesomeIcons.CircledPersonIcon,
                     FontFamily = FindStaticResource("AppFontAwesomeSolid") as string
                 };
                 row.Children.Add(personIcon);
@@ -95,7 +94,5 @@ namespace PlatformChat
             public object LoadDataTemplate() => root.CreateSuggestionTemplate().CreateContent();
         }
     }
-
-    #endregion
 
 }

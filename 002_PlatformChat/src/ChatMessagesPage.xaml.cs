@@ -10,6 +10,7 @@ using PlatformChat.Models.Chat.Message.Recipient;
 using PlatformChat.Models.Chat.Participant;
 using PlatformChat.Models.User;
 using PlatformChat.Models.Utility;
+using PlatformChat.Utility;
 using PlatformChat.ViewModels;
 using syp.biz.SockJS.NET.Common.Extensions;
 using Xamarin.Forms;
@@ -25,10 +26,11 @@ namespace PlatformChat {
         /// A suggestion list with at least this many matches is shown at full height.
         /// </summary>
         const int MinimumParticipantsCount = 5;
-        const int HeightMultiplayer = 60;
+        const int HeightMultiplier = 60;
         
         const int TaggableListMaxHeight = 200;
         const int TaggableListMinHeight = 0;
+        const int ScrollToBottomDelay = 200;
 
         readonly ChatMessagesViewModel _chatMessagesViewModel;
         private bool _isAtBottom = true;
@@ -58,7 +60,6 @@ namespace PlatformChat {
             OutsideClick = new Command(OnOutsideClick);
             AddParticipants = new Command(AddParticipantsClicked);
             ToggleNotifications = new Command(ToggleNotificationsClicked);
-            SendTapped = new Command(OnSend);
             BindingContext = _chatMessagesViewModel;
             SetUpComponent();
 
@@ -75,7 +76,6 @@ namespace PlatformChat {
             OutsideClick = new Command(OnOutsideClick);
             AddParticipants = new Command(AddParticipantsClicked);
             ToggleNotifications = new Command(ToggleNotificationsClicked);
-            SendTapped = new Command(OnSend);
             BindingContext = chatMessagesViewModel;
             SetUpComponent();
         }
@@ -86,7 +86,7 @@ namespace PlatformChat {
 
             // Each appearance replaces the view model's scroll callback; it scrolls on the main
             // thread and only when there are messages.
-            _ = _chatMessagesViewModel.RefreshScrollDown = () =>
+            _chatMessagesViewModel.RefreshScrollDown = () =>
               {
                   if (_chatMessagesViewModel.Messages.Count > 0)
                   {
@@ -122,19 +122,19 @@ namespace PlatformChat {
             }
 
             _messageBody.Focused += EditorFocused;
-            _messageBody.Unfocused += EditorUnFocused;
+            _messageBody.Unfocused += EditorUnfocused;
             ChatView.Scrolled += ChatScrolled;
         }
 
 
         async void AddParticipantsClicked()
         {
-            Routing.RegisterRoute("ChatParticipantsInsertPage", typeof(ChatParticipantsInsertPage));
+            Routing.RegisterRoute(nameof(ChatParticipantsInsertPage), typeof(ChatParticipantsInsertPage));
             var selectedChatParticipants = _chatMessagesViewModel.SelectedChat.Participants.Select(participant => participant.User).ToList();
             var queryJson = Newtonsoft.Json.JsonConvert.SerializeObject(selectedChatParticipants);
             // The current participants are passed to the insert page as escaped JSON in the query
             // string, together with the chat id.
-            await Shell.Current.GoToAsync($"{"ChatParticipantsInsertPage"}"
+            await Shell.Current.GoToAsync(nameof(ChatParticipantsInsertPage)
                                           + $"?ChatId={_chatMessagesViewModel.SelectedChat.ChatId}"
                                           + $"&ChatParticipants={Uri.EscapeDataString(queryJson)}");
         }
@@ -161,7 +161,7 @@ namespace PlatformChat {
             }
 
             SendButton.TextColor = (Color)Application.Current.Resources["OrangeColor"];
-            var currentMessage = string.Copy(_messageBody.Text);
+            var currentMessage = _messageBody.Text;
             var newMessage = CreateNewMessage(currentMessage);
             // The editor is cleared before the network call; the text to send is already held in
             // currentMessage, and goes back into the editor when the service does not take it.
@@ -177,7 +177,7 @@ namespace PlatformChat {
                 else
                 {
                     App.RalleroLoggingService.Log(RalleroEventType.SendMessage, "N/A", false);
-                    MessagingCenter.Send<ChatMessagesPage, ChatMessage>(this, "CreateChatMessage", newMessage);
+                    MessagingCenter.Send<ChatMessagesPage, ChatMessage>(this, ViewModelMessageNames.CreateChatMessage, newMessage);
                 }
             }
             else
@@ -225,8 +225,7 @@ namespace PlatformChat {
 
 
                     var newMention = new ChatMessageRecipient { Mention = true };
-                    var cp = new ChatParticipant { UserId = mention.UserId };
-                    newMention.ChatParticipant = cp;
+                    newMention.ChatParticipant = new ChatParticipant { UserId = mention.UserId };
                     // The recipient is identified by the participant's UserId alone, with no
                     // participant id.
                     newMention.ChatParticipantId = null;
@@ -318,7 +317,7 @@ namespace PlatformChat {
                 // Height is 60 per row below five matches, at most 200, otherwise fixed at 200; for
                 // example 3 matches give 180 and 4 or 7 matches give 200.
                 displayParticipantsHeight = _chatMessagesViewModel.DisplayChatParticipants?.Count < MinimumParticipantsCount
-                    ? Math.Min(_chatMessagesViewModel.DisplayChatParticipants.Count * HeightMultiplayer, TaggableListMaxHeight)
+                    ? Math.Min(_chatMessagesViewModel.DisplayChatParticipants.Count * HeightMultiplier, TaggableListMaxHeight)
                     : (TaggableListMaxHeight);
             }
 
@@ -354,7 +353,7 @@ namespace PlatformChat {
             }
         }
 
-        void EditorUnFocused(object sender, FocusEventArgs e)
+        void EditorUnfocused(object sender, FocusEventArgs e)
         {
             _isFocused = false;
     
@@ -395,30 +394,30 @@ namespace PlatformChat {
         {
             // Keeps the text up to and including the cursor; the rest is appended unchanged after
             // the mention.
-            var rightTextPart = inputText.Substring(0, _currentCursorPosition + 1);
-            var leftTextpart = "";
+            var textBeforeCursor = inputText.Substring(0, _currentCursorPosition + 1);
+            var textAfterCursor = "";
             if (_messageBody.Text.IndexOf(' ') > 0)
             {
-                leftTextpart = inputText.Substring(_currentCursorPosition + 1);
+                textAfterCursor = inputText.Substring(_currentCursorPosition + 1);
             }
 
             // The last "@" before the cursor marks the word being completed; with the cursor after
             // "hi @an", the result starts "hi @Anna ".
-            var currentAddress = rightTextPart.LastIndexOf('@');
+            var atIndex = textBeforeCursor.LastIndexOf('@');
 
-            if (currentAddress > 0)
+            if (atIndex > 0)
             {
-                rightTextPart = rightTextPart.Remove(currentAddress, rightTextPart.Length - currentAddress);
-                rightTextPart = rightTextPart.Insert(currentAddress, $"@{chatParticipant.PersonName} ");
+                textBeforeCursor = textBeforeCursor.Remove(atIndex, textBeforeCursor.Length - atIndex);
+                textBeforeCursor = textBeforeCursor.Insert(atIndex, $"@{chatParticipant.PersonName} ");
             }
             else
             {
                 // When "@" is missing or at index 0, the whole leading part is replaced by the
                 // mention.
-                rightTextPart = rightTextPart.Replace(rightTextPart, $"@{chatParticipant?.PersonName} ");
+                textBeforeCursor = textBeforeCursor.Replace(textBeforeCursor, $"@{chatParticipant?.PersonName} ");
             }
 
-            return rightTextPart + leftTextpart;
+            return textBeforeCursor + textAfterCursor;
         }
 
         IEnumerable<string> FindWordDifference(string oldText, string newText)
@@ -446,19 +445,18 @@ namespace PlatformChat {
                 _currentCursorPosition = newText.Zip(oldText, (c1, c2) => c1 == c2).TakeWhile(b => b).Count() - 1;
             }
 
-            var oldArr = oldText.Split(' ', '\n');
-            var newArr = newText.Split(' ', '\n');
+            var oldWords = oldText.Split(' ', '\n');
+            var newWords = newText.Split(' ', '\n');
 
             // Except yields the distinct words of the new text that were absent from the old, so a
             // repeated word does not count as new.
-            return newArr.Except(oldArr);
+            return newWords.Except(oldWords);
         }
 
         async void ScrollToBottom()
         {
-            // Waits 200 ms, reusing the list height constant, before scrolling to the end of the
-            // first child.
-            await Task.Delay(TaggableListMaxHeight);
+            // Waits before scrolling to the end of the first child.
+            await Task.Delay(ScrollToBottomDelay);
             if (_chatMessagesViewModel.Messages.Count > 0)
             {
                 

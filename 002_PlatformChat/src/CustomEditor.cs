@@ -41,12 +41,12 @@ namespace PlatformChat
         /// <summary>
         /// Size of the chat view
         /// </summary>
-        public (double width, double height) ChatView
+        public (double viewHeight, double contentHeight) ChatView
         {
             // The tuple element names are not part of the stored type, so the cast works against
             // any ValueTuple<double, double>. With the null default on a value type, the unset
             // value reads back as (0, 0).
-            get { return ((double width, double height)) GetValue(ChatViewProperty); }
+            get { return ((double viewHeight, double contentHeight)) GetValue(ChatViewProperty); }
             // The property is two-way, so a new size assigned here also flows back to a bound
             // source.
             set { SetValue(ChatViewProperty, value); }

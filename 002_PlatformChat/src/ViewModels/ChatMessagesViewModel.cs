@@ -4,6 +4,7 @@ using PlatformChat.Models.Chat;
 using PlatformChat.Models.Chat.Message;
 using PlatformChat.Models.Chat.Notification;
 using PlatformChat.Models.Chat.Participant;
+using PlatformChat.Models.EventBus;
 using PlatformChat.Models.Referral;
 using PlatformChat.Models.User;
 using PlatformChat.Service;
@@ -281,27 +282,27 @@ namespace PlatformChat.ViewModels
 
         private void SetupSubscriptions()
         {
-            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatMessage>(this, "chat_message",
+            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatMessage>(this, EventBusMessageType.ChatMessage,
                 (sender, message) =>
                 {
                     ConsumeNewChatMessage(message);
                 });
-            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, Models.Chat.Chat>(this, "update_chat",
+            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, Models.Chat.Chat>(this, EventBusMessageType.UpdateChat,
                 (sender, updatedChat) =>
                 {
                     UpdateChat(updatedChat);
                 });
-            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatMessage>(this, "update_chat_message",
+            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatMessage>(this, EventBusMessageType.UpdateChatMessage,
                 (_, updatedChatMessage) =>
                 {
                     UpdateChatMessage(updatedChatMessage);
                 });
-            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatParticipant>(this, "update_notification_toggle",
+            Xamarin.Forms.MessagingCenter.Subscribe<ChatWebSocketService, ChatParticipant>(this, EventBusMessageType.UpdateNotificationToggle,
                 (_, participant) =>
                 {
                     UpdateNotificationToggle(participant);
                 });
-            Xamarin.Forms.MessagingCenter.Subscribe<AppEventService>(this, "RESUME", _ =>
+            Xamarin.Forms.MessagingCenter.Subscribe<AppEventService>(this, AppEventType.AppResume, _ =>
             {
                 ReloadChat();
             });
@@ -317,12 +318,12 @@ namespace PlatformChat.ViewModels
             var chat = await App.ChatService.GetChatById(_selectedChat.ChatId);
             LoadChat(chat, true);
             Task.Run(() => App.ChatNotificationService.MarkChatAsRead(chat));
-            var resumeEvent = new ChatNotification
+            var chatReadEvent = new ChatNotification
             {
                 ChatId = _selectedChat.ChatId.Value,
                 ChatNotificationCount = 0
             };
-            App.AppEventService.SendChatReadEvent(resumeEvent);
+            App.AppEventService.SendChatReadEvent(chatReadEvent);
         }
 
         private void LoadChat(PlatformChat.Models.Chat.Chat chat, bool isAppRefreshing = false)
@@ -332,10 +333,10 @@ namespace PlatformChat.ViewModels
             NotificationsOn = chat.Notifications;
             if (chat.ChatType == ChatType.Conversation)
             {
-                var cParticipants = chat.Participants.Select(participant => participant.User).ToList();
+                var participantUsers = chat.Participants.Select(participant => participant.User).ToList();
                 TaggableParticipants = chat.Participants.Select(participant => participant.User).ToList();
-                Participants = new ObservableCollection<User>(cParticipants);
-                Title = CreateParticipantsTitle(cParticipants);
+                Participants = new ObservableCollection<User>(participantUsers);
+                Title = CreateParticipantsTitle(participantUsers);
                 IsAddParticipantsButtonVisible = true;
                 HeaderShown = TabDisplayMode.Text;
                 EnableTabViewSliding = true;
@@ -403,14 +404,14 @@ namespace PlatformChat.ViewModels
 
         private void ClearSubscriptions()
         {
-            Xamarin.Forms.MessagingCenter.Unsubscribe<ChatWebSocketService, ChatMessage>(this, "chat_message");
-            Xamarin.Forms.MessagingCenter.Unsubscribe<AppEventService>(this, "RESUME");
+            Xamarin.Forms.MessagingCenter.Unsubscribe<ChatWebSocketService, ChatMessage>(this, EventBusMessageType.ChatMessage);
+            Xamarin.Forms.MessagingCenter.Unsubscribe<AppEventService>(this, AppEventType.AppResume);
             Xamarin.Forms.MessagingCenter.Unsubscribe<ChatWebSocketService, ChatParticipant>(this,
-                "update_notification_toggle");
+                EventBusMessageType.UpdateNotificationToggle);
             Xamarin.Forms.MessagingCenter.Unsubscribe<ChatWebSocketService, Models.Chat.Chat>(this,
-                "update_chat");
+                EventBusMessageType.UpdateChat);
             Xamarin.Forms.MessagingCenter.Unsubscribe<ChatWebSocketService, ChatMessage>(this,
-                "update_chat_message");
+                EventBusMessageType.UpdateChatMessage);
         }
 
         private void InitializeConversationChat(List<User> participants)
@@ -448,9 +449,9 @@ namespace PlatformChat.ViewModels
             if (chat.Entity != null)
             {
                 // Entity is read as a JSON token and mapped to a Referral for the two-line title.
-                Referral referralEntityType = ((JToken)chat.Entity).ToObject<Referral>();
-                Title = referralEntityType?.Client?.PersonName;
-                ParticipantTitle = "Referral No. " + referralEntityType?.ReferralNumber;
+                Referral referral = ((JToken)chat.Entity).ToObject<Referral>();
+                Title = referral?.Client?.PersonName;
+                ParticipantTitle = "Referral No. " + referral?.ReferralNumber;
                 TitleSecondLineVisible = true;
                 TitleFirstLineRowSpan = 1;
             }
@@ -564,7 +565,7 @@ namespace PlatformChat.ViewModels
             Task.Run(() => CalculateCurrentViewVariablesAsync(ChatComponent));
         }
 
-        private void GenerateMessages(PlatformChat.Models.Chat.Chat chat, List<ChatMessage> messages)
+        private void PrependMessages(PlatformChat.Models.Chat.Chat chat, List<ChatMessage> messages)
         {
             foreach (var message in messages)
             {
@@ -598,8 +599,8 @@ namespace PlatformChat.ViewModels
                 NotificationsOn = chat.Notifications;
                 ChatMessages = new List<ChatMessage>(chat.Messages);
                 IsAddParticipantsButtonVisible = true;
-                var cParticipants = chat.Participants.Select(participant => participant.User).ToList();
-                Participants = new ObservableCollection<User>(cParticipants);
+                var participantUsers = chat.Participants.Select(participant => participant.User).ToList();
+                Participants = new ObservableCollection<User>(participantUsers);
                 if (_start + Limit > ChatMessages?.Count)
                 {
                     _isRefreshable = false;
@@ -619,10 +620,10 @@ namespace PlatformChat.ViewModels
                 // A copy is stored, so later adds through ConsumeNewChatMessage do not change the
                 // list from the update.
                 SelectedChat.Participants = new List<ChatParticipant>(updatedChat.Participants);
-                var cParticipants = updatedChat.Participants.Select(participant => participant.User).ToList();
+                var participantUsers = updatedChat.Participants.Select(participant => participant.User).ToList();
                 TaggableParticipants = updatedChat.Participants.Select(participant => participant.User).ToList();
-                Participants = new ObservableCollection<User>(cParticipants);
-                Title = CreateParticipantsTitle(cParticipants);
+                Participants = new ObservableCollection<User>(participantUsers);
+                Title = CreateParticipantsTitle(participantUsers);
             }
         }
 
@@ -637,7 +638,7 @@ namespace PlatformChat.ViewModels
             }
             // The author may have joined after the chat was loaded, so they are fetched and added
             // before the message is rendered and before its name is looked up.
-            var missingChatParticipant = await LoadMissingUsers(chatMessage);
+            var missingChatParticipant = await LoadMissingParticipant(chatMessage);
             if (missingChatParticipant != null)
             {
                 SelectedChat.Participants?.Add(missingChatParticipant);
@@ -663,12 +664,12 @@ namespace PlatformChat.ViewModels
             // tells the app the unread count is now 0.
             if (SelectedChat.ChatId != null) {
                 Task.Run(() => App.ChatNotificationService.MarkChatAsRead(SelectedChat));
-                var resumeEvent = new ChatNotification
+                var chatReadEvent = new ChatNotification
                 {
                     ChatId = SelectedChat.ChatId.Value,
                     ChatNotificationCount = 0
                 };
-                App.AppEventService.SendChatReadEvent(resumeEvent);
+                App.AppEventService.SendChatReadEvent(chatReadEvent);
             }
         }
 
@@ -681,7 +682,7 @@ namespace PlatformChat.ViewModels
             }
         }
 
-        private async Task<ChatParticipant> LoadMissingUsers(ChatMessage chatMessage)
+        private async Task<ChatParticipant> LoadMissingParticipant(ChatMessage chatMessage)
         {
             var userExists =
                 SelectedChat.Participants?.FirstOrDefault(chatParticipant => chatParticipant.UserId == chatMessage.CreatedId) != null;
@@ -689,9 +690,9 @@ namespace PlatformChat.ViewModels
             {
                 if (SelectedChat.ChatId != null)
                 {
-                    var cUser = await App.ChatUserService.GetUser(chatMessage.CreatedId);
+                    var user = await App.ChatUserService.GetUser(chatMessage.CreatedId);
                     return new ChatParticipant
-                        { User = cUser, ChatId = SelectedChat.ChatId, UserId = cUser.UserId };
+                        { User = user, ChatId = SelectedChat.ChatId, UserId = user.UserId };
                 }
             }
 
@@ -750,11 +751,11 @@ namespace PlatformChat.ViewModels
             ChatMessages.InsertRange(0, messages.AsEnumerable().Reverse());
             // The page goes both to the top of ChatMessages, oldest first, and, one at a time, to
             // the top of Messages, so the oldest message of the page ends up at index 0 of both.
-            GenerateMessages(SelectedChat, messages);
+            PrependMessages(SelectedChat, messages);
         }
         private ChatViewMessage GetViewMessageForChatMessage(ChatMessage chatMessage, User messageUser)
         {
-            ChatViewMessage viewMessage = new ChatViewMessage()
+            return new ChatViewMessage()
             {
                 ChatMessageId = chatMessage.ChatMessageId,
                 Author = messageUser,
@@ -763,7 +764,6 @@ namespace PlatformChat.ViewModels
                 Edited = chatMessage.Edited,
                 UpdatedCount = chatMessage.UpdatedCount
             };
-            return viewMessage;
         }
 
         private FormattedString CreateTextMessage(User messageUser, ChatMessage message)
