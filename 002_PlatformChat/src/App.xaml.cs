@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Syncfusion.Licensing;
 using Xamarin.Forms;
 using PlatformChat.Models.Utility;
+using PlatformChat.Models;
 using Rallero.SDK.DCS2.Core;
 using Rallero.SDK.DCS2.Core.Models;
 using Netsmart.Essentials.Interfaces;
@@ -35,7 +36,6 @@ namespace PlatformChat
 
         public App()
         {
-            // 15 minutes is 900000 ms.
             this._logOutIntervalInMs = TimeSpan.FromMinutes(15).TotalMilliseconds;
 
             InitializeComponent();
@@ -53,18 +53,18 @@ namespace PlatformChat
             PlatformTenantService = new PlatformTenantService();
 
             ISerializer serializer = new Serializer();
-            IRalleroService service = new RalleroService(RalleroLoggingService.RalleroConfiguration, serializer);
+            IRalleroService ralleroService = new RalleroService(RalleroLoggingService.RalleroConfiguration, serializer);
             RalleroLoggingService = new RalleroLoggingService(new AppSettings
             {
                 AppMode = Netsmart.Essentials.Enumerations.AppMode.LIVE,
                 UseConsoleLogger = true,
                 UseAppCenterLogger = true,
                 UseNetsmartLogger = true
-            }, service);
+            }, ralleroService);
 
             // A null source means a LOGOUT message from any AppEventService triggers this. Sending
             // stops before the user is logged out.
-            MessagingCenter.Subscribe<AppEventService>(this, "LOGOUT", (sender) =>
+            MessagingCenter.Subscribe<AppEventService>(this, AppEventType.AppLogOut, (sender) =>
             {
                 RalleroLoggingService.StopRalleroSend();
                 LogOutUser();
@@ -96,9 +96,8 @@ namespace PlatformChat
         protected override void OnSleep()
         {
             App.IsInForeground = false;
-            DateTime currentTime = DateTime.UtcNow;
             // Saved so that OnResume can measure time spent in the background.
-            _suspendTime = new DateTimeOffset(currentTime).ToUnixTimeMilliseconds();
+            _suspendTime = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeMilliseconds();
             RalleroLoggingService.StopRalleroSend();
         }
 
@@ -127,7 +126,7 @@ namespace PlatformChat
         private async void LogOutUser()
         {
             // Only force pop to logon page if they aren't already on the logon page
-            if (App.Current.MainPage.GetType().ToString() == "PlatformChat.AppShell")
+            if (App.Current.MainPage.GetType().ToString() == AppShell.MainAppNavigationName)
             {
                 // The navigation stack is popped and the shell's resources are cleared before the
                 // shell is replaced by a new LoginPage.

@@ -5,6 +5,7 @@ using Xam.Shell.Badge;
 
 using PlatformChat.Models.Push;
 using PlatformChat.Service;
+using PlatformChat.Utility;
 using PlatformChat.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -66,7 +67,7 @@ namespace PlatformChat
                 Console.WriteLine(task.IsFaulted ? $"Device registration failed: {task.Exception.GetBaseException().Message}" : "Device Registered"));
 
             //invoked when a user has changed their tenant
-            MessagingCenter.Subscribe<TenantsPage>(this, "ChangeTenant", (sender) =>
+            MessagingCenter.Subscribe<TenantsPage>(this, ViewModelMessageNames.ChangeTenant, (sender) =>
             {
                 _notificationRegistrationService.RegisterDeviceAsync();
             });

@@ -25,12 +25,12 @@ namespace PlatformChat
         {
             // An empty selection arrives as null or an empty string, so it resets to an empty list
             // instead of casting.
-            string res = e?.Value?.ToString();
-            if (!string.IsNullOrEmpty(res))
+            string selection = e?.Value?.ToString();
+            if (!string.IsNullOrEmpty(selection))
             {
-                var selectedObject = (IList<object>)e.Value;
+                var selectedItems = (IList<object>)e.Value;
                 // Items that are not User become null entries.
-                IEnumerable<User> selectedUsers = selectedObject.Select(user => user as User);
+                IEnumerable<User> selectedUsers = selectedItems.Select(user => user as User);
                 _chatCreationViewModel.SelectedUserCollection = new List<User>(selectedUsers);
             }
             else
@@ -44,10 +44,10 @@ namespace PlatformChat
             Routing.RegisterRoute(nameof(ChatMessagesPage), typeof(ChatMessagesPage));
             // The current user joins a copy, so the selection stays as picked for a later tap.
             var participants = new List<User>(_chatCreationViewModel.SelectedUserCollection) { _chatCreationViewModel.CurrentUser };
-            var selectedUserCollection = JsonConvert.SerializeObject(participants);
+            var participantsJson = JsonConvert.SerializeObject(participants);
             // The participant list travels as escaped JSON in the query string, and the receiving
             // page unescapes the ChatParticipants parameter and parses it back into users.
-            await Shell.Current.GoToAsync($"{nameof(ChatMessagesPage)}?ChatParticipants={Uri.EscapeDataString(selectedUserCollection)}");
+            await Shell.Current.GoToAsync($"{nameof(ChatMessagesPage)}?ChatParticipants={Uri.EscapeDataString(participantsJson)}");
         }
 
     }

@@ -31,8 +31,8 @@ namespace PlatformChat
         {
             if (!string.IsNullOrEmpty(e?.Value.ToString()))
             {
-                var selectedUsers = (IList<object>) e.Value;
-                var users = selectedUsers.Select(user => user as User);
+                var selectedItems = (IList<object>) e.Value;
+                var users = selectedItems.Select(user => user as User);
                 _chatParticipantsInsertViewModel.SelectedUsers = new List<User>(users);
             }
             else
@@ -45,11 +45,11 @@ namespace PlatformChat
         {
             // The lookup must use the whole resulting group, the picked users plus the chat's
             // current members, so it only matches a chat with exactly those people.
-            var userArray = _chatParticipantsInsertViewModel.SelectedUsers
+            var groupUsers = _chatParticipantsInsertViewModel.SelectedUsers
                 .Concat(_chatParticipantsInsertViewModel.InitialUsers)
                 .ToList();
 
-            var chat = await LoadChat(userArray);
+            var chat = await LoadChat(groupUsers);
             // Null means no matching chat or a failed lookup; either way the picked users are
             // added to this chat.
             if (chat != null)
@@ -79,12 +79,12 @@ namespace PlatformChat
                 });
                 // Null when no history option is chosen or the selection is not a GenericEnum; it
                 // is passed on as null.
-                var enumId = (_chatParticipantsInsertViewModel.SelectedChatUserAddOption as GenericEnum)?.Meaning;
+                var includeHistory = (_chatParticipantsInsertViewModel.SelectedChatUserAddOption as GenericEnum)?.Meaning;
 
                 await App.ChatParticipantService.CreateParticipantsForChat(
                     long.Parse(_chatParticipantsInsertViewModel.ChatId),
                     newParticipants,
-                    enumId
+                    includeHistory
                 );
                 await Application.Current.MainPage.Navigation.PopAsync();
             }
@@ -95,9 +95,7 @@ namespace PlatformChat
             var participantIds = participants.Select(participant => participant.UserId).ToList();
             try
             {
-                var chat = await App.ChatService.GetChatForUsers(participantIds);
-
-                return chat;
+                return await App.ChatService.GetChatForUsers(participantIds);
             }
             catch (Exception e)
             {

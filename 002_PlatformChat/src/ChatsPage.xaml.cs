@@ -67,7 +67,7 @@ namespace PlatformChat
             {
                 // MarkChatAsRead runs in the background without being awaited, so the count is
                 // cleared locally right away and a failure there goes unobserved.
-                var task = Task.Run(() => App.ChatNotificationService.MarkChatAsRead(chat));
+                Task.Run(() => App.ChatNotificationService.MarkChatAsRead(chat));
                 chat.NotificationCount = 0;
                 // HasNotifications is recomputed rather than set to false, so the bold text and
                 // dot follow whatever the chat model derives from the cleared count.
@@ -81,7 +81,7 @@ namespace PlatformChat
         {
             // The requested state is the inverse of the current Notifications flag; the local chat
             // is not updated here.
-            var task = Task.Run(() => App.ChatNotificationService.ToggleChatNotification(chat.ChatId, !chat.Notifications));
+            Task.Run(() => App.ChatNotificationService.ToggleChatNotification(chat.ChatId, !chat.Notifications));
         }
 
         private async void AddChatClicked(object sender, EventArgs e)

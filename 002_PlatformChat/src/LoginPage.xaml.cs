@@ -27,7 +27,7 @@ namespace PlatformChat
         private async Task<bool> TryBiometricLogin()
         {
             //You can't sideload an app onto a device after you have used TestFlight, so this needs to be checked here
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 // Only on iOS, and only on the first launch that has no "HasLoggedIn" property,
                 // the stored username, password and biometrics flag are cleared. That keeps stored

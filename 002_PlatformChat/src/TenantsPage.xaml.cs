@@ -2,6 +2,7 @@ using Xamarin.Forms;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms.Xaml;
 using PlatformChat.Models.Tenant;
+using PlatformChat.Utility;
 using PlatformChat.ViewModels;
 
 namespace PlatformChat
@@ -41,7 +42,7 @@ namespace PlatformChat
                 await App.AuthService.SwitchTenant(tenant.TenantId);
                 // Sent only after SwitchTenant completes, so subscribers to "ChangeTenant" see the
                 // new organisation.
-                MessagingCenter.Send(this, "ChangeTenant");
+                MessagingCenter.Send(this, ViewModelMessageNames.ChangeTenant);
                 await Shell.Current.GoToAsync("..");
             }
         }

@@ -16,7 +16,7 @@ namespace PlatformChat.Environments
         public static readonly string ChatUserServiceBaseUrl = ChatServiceBaseUrl + "/api/authorization-service/users";
         public static readonly string ChatPushRegisterBaseUrl = ChatServiceBaseUrl + "/api/messaging-service/notification/devices";
         /// <summary>
-        /// Ends with a slash so a chat id can be appended directly; ws:// over http://, wss:// over https://.
+        /// Ends with a slash so the user's socket path can be appended directly; ws:// over http://, wss:// over https://.
         /// </summary>
         public static readonly string ChatWebSocketBaseUrl = "ws" + ChatServiceBaseUrl.Substring(4) + "/mobile-chat/chats/";
     }

@@ -19,7 +19,7 @@ namespace PlatformChat.Environments
         public const string ChatUserServiceBaseUrl = "https://demo.chathost.example/chat-service/api/authorization-service/users";
         public const string ChatPushRegisterBaseUrl = "https://demo.chathost.example/chat-service/api/messaging-service/notification/devices";
         /// <summary>
-        /// The trailing slash is part of the contract, so callers append only the chat id.
+        /// The trailing slash is part of the contract, so callers append only the user's socket path.
         /// </summary>
         public const string ChatWebSocketBaseUrl = "wss://demo.chathost.example/chat-service/mobile-chat/chats/";
     }

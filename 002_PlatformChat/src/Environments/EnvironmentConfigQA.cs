@@ -15,7 +15,7 @@ namespace PlatformChat.Environments
         public const string ChatTenantServiceBaseUrl = "https://qa.chatdevhost.example/chat-service/api/tenant-service/tenants";
         public const string ChatPushRegisterBaseUrl = "https://qa.chatdevhost.example/chat-service/api/messaging-service/notification/devices";
         /// <summary>
-        /// Keep the trailing slash, as in the other stage classes, so chat ids are appended the
+        /// Keep the trailing slash, as in the other stage classes, so socket paths are appended the
         /// same way.
         /// </summary>
         public const string ChatWebSocketBaseUrl = "wss://qa.chatdevhost.example/chat-service/mobile-chat/chats/";

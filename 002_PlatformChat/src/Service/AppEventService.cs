@@ -1,4 +1,5 @@
 using PlatformChat.Models.Chat.Notification;
+using PlatformChat.Models;
 using Xamarin.Forms;
 
 namespace PlatformChat.Service
@@ -18,7 +19,7 @@ namespace PlatformChat.Service
         {
             // Subscribers must register with AppEventService as the sender type, the "CHAT_READ"
             // key and a ChatNotification argument, or they will not receive this message.
-            MessagingCenter.Send(this, "CHAT_READ", chatNotification);
+            MessagingCenter.Send(this, AppEventType.AppChatRead, chatNotification);
         }
 
         /// <summary>
@@ -28,7 +29,7 @@ namespace PlatformChat.Service
         {
             // Sent with no argument, so subscribers must register for "RESUME" without a payload
             // type.
-            MessagingCenter.Send(this, "RESUME");
+            MessagingCenter.Send(this, AppEventType.AppResume);
         }
 
         /// <summary>
@@ -37,7 +38,7 @@ namespace PlatformChat.Service
         public void SendAppLogOutEvent()
         {
             // Sent with no argument; subscribers register for "LOGOUT" without a payload type.
-            MessagingCenter.Send(this, "LOGOUT");
+            MessagingCenter.Send(this, AppEventType.AppLogOut);
         }
     }
 }

@@ -11,6 +11,7 @@ using PlatformChat.Models.Chat.Message;
 using PlatformChat.Models.Chat.Notification;
 using PlatformChat.Models.Chat.Participant;
 using PlatformChat.Models.EventBus;
+using PlatformChat.Utility;
 using Xamarin.Forms;
 using PlatformChat.Environments;
 
@@ -83,7 +84,7 @@ namespace PlatformChat.Service
 
                 // Connect failures ask listeners to retry after DefaultDelayInSeconds (5s), while
                 // receive-side failures below request an immediate retry.
-                MessagingCenter.Send(this, "WSConnectError", DefaultDelayInSeconds);
+                MessagingCenter.Send(this, ViewModelMessageNames.WebSocketConnectionError, DefaultDelayInSeconds);
                 return;
             }
 
@@ -122,7 +123,7 @@ namespace PlatformChat.Service
                         // delay.
                         if (result.MessageType == WebSocketMessageType.Close)
                         {
-                            MessagingCenter.Send(this, "WSConnectError", NoDelay);
+                            MessagingCenter.Send(this, ViewModelMessageNames.WebSocketConnectionError, NoDelay);
                             return;
                         }
                     }
@@ -131,7 +132,7 @@ namespace PlatformChat.Service
                 {
                     Console.WriteLine($"Exception occured. {webSocketException.WebSocketErrorCode}");
                     Console.WriteLine($"Exception Message. {webSocketException.Message}");
-                    MessagingCenter.Send(this, "WSConnectError", NoDelay);
+                    MessagingCenter.Send(this, ViewModelMessageNames.WebSocketConnectionError, NoDelay);
                 }
             }, cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
@@ -191,32 +192,32 @@ namespace PlatformChat.Service
 
         private void PublishNewChat(Chat newChat)
         {
-            MessagingCenter.Send(this, "chat", newChat);
+            MessagingCenter.Send(this, EventBusMessageType.Chat, newChat);
         }
 
         private void PublishUpdatedChat(Chat updatedChat)
         {
-            MessagingCenter.Send(this, "update_chat", updatedChat);
+            MessagingCenter.Send(this, EventBusMessageType.UpdateChat, updatedChat);
         }
 
         private void PublishNewChatMessage(ChatMessage newChatMessage)
         {
-            MessagingCenter.Send(this, "chat_message", newChatMessage);
+            MessagingCenter.Send(this, EventBusMessageType.ChatMessage, newChatMessage);
         }
 
         private void PublishUpdatedChatMessage(ChatMessage updatedChatMessage)
         {
-            MessagingCenter.Send(this, "update_chat_message", updatedChatMessage);
+            MessagingCenter.Send(this, EventBusMessageType.UpdateChatMessage, updatedChatMessage);
         }
 
         private void PublishUpdateNotificationCount(ChatNotification chatNotification)
         {
-            MessagingCenter.Send(this, "update_notification_count", chatNotification);
+            MessagingCenter.Send(this, EventBusMessageType.UpdateNotificationCount, chatNotification);
         }
 
         private void PublishUpdatedNotificationToggle(ChatParticipant chatParticipant)
         {
-            MessagingCenter.Send(this, "update_notification_toggle", chatParticipant);
+            MessagingCenter.Send(this, EventBusMessageType.UpdateNotificationToggle, chatParticipant);
         }
     }
 }

@@ -8,6 +8,7 @@ using Netsmart.Essentials.Xam.Rallero.Interfaces;
 using Netsmart.Essentials.Xam.Rallero.Rigging;
 using PlatformChat.Models.Tenant;
 using PlatformChat.Models.Utility;
+using PlatformChat.Utility;
 using PlatformChat.Utility.Extensions;
 using Xamarin.Forms;
 using IAppSettings = Netsmart.Essentials.Xam.Extended.Interfaces.IAppSettings;
@@ -57,7 +58,7 @@ namespace PlatformChat.Service
                 [RalleroTagName.Message] = "Message",
                 [RalleroTagName.Status] = "ExecutionStatus"
             },
-            SendLogEventName = "SendRalleroEvent",
+            SendLogEventName = ViewModelMessageNames.SendRalleroEvent,
             SendLogsCadenceInSeconds = RalleroSendIntervalSeconds,
             SendLogsRetryAttempts = 10
         };
@@ -119,7 +120,7 @@ namespace PlatformChat.Service
         public void Log(RalleroEventType eventType, string message = "N/A", bool logToConsole = false)
         {
             var logTarget = logToConsole ? LogTarget.Debugger | LogTarget.Remote : LogTarget.Remote;
-            base.Log(eventType.ToString(), message, null, null, logTarget, default(LogTarget));
+            base.Log(eventType.ToString(), message, null, null, logTarget, LogTarget.None);
         }
 
         public async Task ResetTenantAndApplicationName()
@@ -132,7 +133,7 @@ namespace PlatformChat.Service
             var userInfo = App.AuthService.UserInfo;
             CurrentUser = await App.ChatUserService.GetUser(userInfo.UserId);
             var tenant =
-                await App.PlatformTenantService.GetTenant(userInfo.JalverixAdmin ? 1 : userInfo.TenantId);
+                await App.PlatformTenantService.GetTenant(userInfo.JalverixAdmin ? SandboxTenantId : userInfo.TenantId);
             RalleroConfiguration.RalleroSubSource = ReferralManager.Name;
             // A tenant lookup that returns null leaves TenantName null, and StartRalleroSend
             // will reload it again on its next call.
@@ -151,22 +152,22 @@ namespace PlatformChat.Service
             if (appLogEntry == null) return;
             if (RalleroService.IsAvailable())
             {
-                IDictionary<string, string> ralleroLogger = new Dictionary<string, string>();
+                IDictionary<string, string> logParameters = new Dictionary<string, string>();
                 // Entry parameters are copied into a new dictionary so the added tags do not
                 // change the entry itself.
                 if (appLogEntry.LogParameters?.Count > 0)
-                    ralleroLogger = appLogEntry.LogParameters?.ToDictionary(value => value.Key,
+                    logParameters = appLogEntry.LogParameters?.ToDictionary(value => value.Key,
                         value => value.Value);
 
-                SafeSetValue(ralleroLogger, "AppMode", AppSettings.AppMode.ToString());
-                SafeSetValue(ralleroLogger, TenantNameCategory, TenantName);
-                SafeSetValue(ralleroLogger, "Email", CurrentUser?.UserName);
-                SafeSetValue(ralleroLogger, "UserID", App.AuthService.UserInfo?.UserId.ToString() ?? "");
+                SafeSetValue(logParameters, "AppMode", AppSettings.AppMode.ToString());
+                SafeSetValue(logParameters, TenantNameCategory, TenantName);
+                SafeSetValue(logParameters, "Email", CurrentUser?.UserName);
+                SafeSetValue(logParameters, "UserID", App.AuthService.UserInfo?.UserId.ToString() ?? "");
 
                 if (appLogEntry.Exception != null)
-                    RalleroService.Log(appLogEntry.Exception, ralleroLogger);
+                    RalleroService.Log(appLogEntry.Exception, logParameters);
                 else
-                    RalleroService.Log(appLogEntry.Name, appLogEntry.Message, ralleroLogger);
+                    RalleroService.Log(appLogEntry.Name, appLogEntry.Message, logParameters);
             }
         }
 
@@ -181,7 +182,7 @@ namespace PlatformChat.Service
             // caller set on the entry win over these defaults.
             if (!logParams.ContainsKey(key))
                 logParams.Add(key, null);
-            if (string.IsNullOrWhiteSpace(logParams[key]) | shouldOverwrite)
+            if (string.IsNullOrWhiteSpace(logParams[key]) || shouldOverwrite)
                 logParams[key] = value;
         }
 
@@ -191,7 +192,7 @@ namespace PlatformChat.Service
         private void SendToRallero()
         {
             // Sends the message whose name matches SendLogEventName in the configuration.
-            MessagingCenter.Send<object>(this, "SendRalleroEvent");
+            MessagingCenter.Send<object>(this, ViewModelMessageNames.SendRalleroEvent);
         }
 
         #endregion Helper Methods

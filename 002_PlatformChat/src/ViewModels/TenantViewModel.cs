@@ -1,5 +1,6 @@
 using PlatformChat.Models.Tenant;
 using PlatformChat.Models.User;
+using PlatformChat.Utility;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -85,14 +86,14 @@ namespace PlatformChat.ViewModels
             Initialize();
             // Must be paired with ClearSubscriptions, or MessagingCenter keeps calling this
             // instance after its page is gone.
-            MessagingCenter.Subscribe<TenantsPage>(this, "ChangeTenant", OnTenantChanged);
+            MessagingCenter.Subscribe<TenantsPage>(this, ViewModelMessageNames.ChangeTenant, OnTenantChanged);
         }
 
         #region Public Methods
 
         public void ClearSubscriptions()
         {
-            MessagingCenter.Unsubscribe<TenantsPage>(this, "ChangeTenant");
+            MessagingCenter.Unsubscribe<TenantsPage>(this, ViewModelMessageNames.ChangeTenant);
         }
 
         #endregion
