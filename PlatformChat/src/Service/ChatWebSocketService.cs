@@ -97,15 +97,15 @@ namespace PlatformChat.Service
                     while (!cts.IsCancellationRequested)
                     {
                         // An 80 KB buffer (4096 * 20) is allocated for each outer iteration.
-                        var message = new ArraySegment<byte>(new byte[4096 * 20]);
+                        var buffer = new ArraySegment<byte>(new byte[4096 * 20]);
                         WebSocketReceiveResult result;
                         do
                         {
-                            result = await _chatUserWebSocket.ReceiveAsync(message, cts.Token);
+                            result = await _chatUserWebSocket.ReceiveAsync(buffer, cts.Token);
                             // Each fragment is parsed alone, so a JSON event split across frames
                             // fails to parse and is logged rather than joined. The Skip on Offset
                             // only works because the segment starts at 0.
-                            var msgBytes = message.Skip(message.Offset).Take(result.Count).ToArray();
+                            var msgBytes = buffer.Skip(buffer.Offset).Take(result.Count).ToArray();
                             var serializedMessage = Encoding.UTF8.GetString(msgBytes);
                             try
                             {

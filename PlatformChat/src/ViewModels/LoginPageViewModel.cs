@@ -14,7 +14,7 @@ namespace PlatformChat.ViewModels
     {
         private string _username;
         private string _password;
-        private string _errorMessageLabel;
+        private string _errorMessage;
         private bool _isLoginInProgress;
 
         public string Username
@@ -39,13 +39,13 @@ namespace PlatformChat.ViewModels
             }
         }
 
-        public string ErrorMessageLabel
+        public string ErrorMessage
         {
-            get => _errorMessageLabel;
+            get => _errorMessage;
             set
             {
-                _errorMessageLabel = value;
-                OnPropertyChanged(nameof(ErrorMessageLabel));
+                _errorMessage = value;
+                OnPropertyChanged(nameof(ErrorMessage));
             }
         }
 
@@ -63,11 +63,11 @@ namespace PlatformChat.ViewModels
 
         /// <summary>
         /// On success the credentials are kept for biometric login and AppShell replaces the login
-        /// page; otherwise the status is shown in ErrorMessageLabel.
+        /// page; otherwise the status is shown in ErrorMessage.
         /// </summary>
         public async Task OnLogin()
         {
-            ErrorMessageLabel = string.Empty;
+            ErrorMessage = string.Empty;
             IsLoginInProgress = true;
             var status = await App.AuthService.Login(new Login { Username = Username, Password = Password });
             IsLoginInProgress = false;
@@ -86,16 +86,16 @@ namespace PlatformChat.ViewModels
                     });
                     break;
                 case AuthorizationService.StatusDisabled:
-                    ErrorMessageLabel = "Your account is disabled.";
+                    ErrorMessage = "Your account is disabled.";
                     break;
                 case AuthorizationService.StatusLocked:
-                    ErrorMessageLabel = "Your account is locked.";
+                    ErrorMessage = "Your account is locked.";
                     break;
                 case AuthorizationService.StatusExpired:
-                    ErrorMessageLabel = "Your password has expired.";
+                    ErrorMessage = "Your password has expired.";
                     break;
                 default:
-                    ErrorMessageLabel = "Invalid username or password.";
+                    ErrorMessage = "Invalid username or password.";
                     break;
             }
         }
