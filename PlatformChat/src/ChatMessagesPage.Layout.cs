@@ -153,7 +153,7 @@ namespace PlatformChat
             };
             tabView.SetValue(SfTabView.VisibleHeaderCountProperty, 2);
             tabView.SetBinding(SfTabView.EnableSwipingProperty, "EnableTabViewSliding");
-            tabView.SetBinding(SfTabView.DisplayModeProperty, "HeaderShown");
+            tabView.SetBinding(SfTabView.DisplayModeProperty, "HeaderDisplayMode");
             tabView.SelectionIndicatorSettings = new SelectionIndicatorSettings { Color = FindResource<Color>("LighterBlueColor") };
 
             // Chat tab

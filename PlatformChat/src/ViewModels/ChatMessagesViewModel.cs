@@ -103,7 +103,7 @@ namespace PlatformChat.ViewModels
         private StackLayout _messageInputLayout;
         private ObservableCollection<User> _displayChatParticipants;
         private ObservableCollection<object> _messages;
-        private TabDisplayMode _headerShown = TabDisplayMode.NoHeader;
+        private TabDisplayMode _headerDisplayMode = TabDisplayMode.NoHeader;
 
         public ScrollView ChatComponent
         {
@@ -237,13 +237,13 @@ namespace PlatformChat.ViewModels
             }
         }
 
-        public TabDisplayMode HeaderShown
+        public TabDisplayMode HeaderDisplayMode
         {
-            get => _headerShown;
+            get => _headerDisplayMode;
             set
             {
-                _headerShown = value;
-                OnPropertyChanged(nameof(HeaderShown));
+                _headerDisplayMode = value;
+                OnPropertyChanged(nameof(HeaderDisplayMode));
             }
         }
 
@@ -338,7 +338,7 @@ namespace PlatformChat.ViewModels
                 Participants = new ObservableCollection<User>(participantUsers);
                 Title = CreateParticipantsTitle(participantUsers);
                 IsAddParticipantsButtonVisible = true;
-                HeaderShown = TabDisplayMode.Text;
+                HeaderDisplayMode = TabDisplayMode.Text;
                 EnableTabViewSliding = true;
             }
             else if (chat.ChatType == ChatType.Entity && chat.EntityUid != null)
@@ -419,7 +419,7 @@ namespace PlatformChat.ViewModels
             SelectedChat = null; // This is a new Chat
             LoadChatAsync(participants);
             TaggableParticipants = new List<User>(participants);
-            HeaderShown = TabDisplayMode.Text;
+            HeaderDisplayMode = TabDisplayMode.Text;
             EnableTabViewSliding = true;
             Title = CreateParticipantsTitle(participants);
         }
