@@ -220,8 +220,7 @@ namespace PlatformChat
             TaggableUserList.SetBinding(ItemsView.ItemsSourceProperty, "DisplayChatParticipants");
             var taggableUserTemplateLoader = new TaggableUserTemplateLoader();
             var taggableUserTemplate = new DataTemplate(taggableUserTemplateLoader.LoadDataTemplate);
-            taggableUserTemplateLoader.parentValues = new object[] { taggableUserTemplate, TaggableUserList, ParentElement, chatTab, tabView, this };
-            taggableUserTemplateLoader.root = this;
+            taggableUserTemplateLoader.page = this;
             TaggableUserList.ItemTemplate = taggableUserTemplate;
             ParentElement.Children.Add(TaggableUserList);
 
@@ -323,8 +322,7 @@ namespace PlatformChat
             participantList.SetBinding(ItemsView.ItemsSourceProperty, "Participants");
             var participantTemplateLoader = new ParticipantTemplateLoader();
             var participantTemplate = new DataTemplate(participantTemplateLoader.LoadDataTemplate);
-            participantTemplateLoader.parentValues = new object[] { participantTemplate, participantList, participantsLayout, participantsTab, tabView, this };
-            participantTemplateLoader.root = this;
+            participantTemplateLoader.page = this;
             participantList.ItemTemplate = participantTemplate;
             participantsLayout.Children.Add(participantList);
 

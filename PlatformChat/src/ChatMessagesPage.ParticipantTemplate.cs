@@ -100,10 +100,9 @@ namespace PlatformChat
 
         private class ParticipantTemplateLoader
         {
-            public object[] parentValues;
-            public ChatMessagesPage root;
+            public ChatMessagesPage page;
 
-            public object LoadDataTemplate() => root.LoadUserTemplate();
+            public object LoadDataTemplate() => page.LoadUserTemplate();
         }
     }
 }

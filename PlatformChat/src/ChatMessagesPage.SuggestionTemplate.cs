@@ -88,10 +88,9 @@ namespace PlatformChat
 
         private class TaggableUserTemplateLoader
         {
-            public object[] parentValues;
-            public ChatMessagesPage root;
+            public ChatMessagesPage page;
 
-            public object LoadDataTemplate() => root.CreateSuggestionTemplate().CreateContent();
+            public object LoadDataTemplate() => page.CreateSuggestionTemplate().CreateContent();
         }
     }
 
